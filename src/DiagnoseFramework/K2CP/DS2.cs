@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using DiagnoseFramework.Diagnose;
-using DiagnoseFramework.Diagnose.Parameters.Base;
 using NLog;
 
 namespace DiagnoseFramework.K2CP

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using DiagObjects;
 using NLog;
 
 namespace DiagnoseFramework.K2CP

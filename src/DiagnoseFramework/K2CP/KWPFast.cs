@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DiagObjects;
 using System.Threading;
 
 namespace DiagnoseFramework.K2CP {
@@ -150,7 +149,7 @@ namespace DiagnoseFramework.K2CP {
             sBuffer[9] = iBR2; // baud
             sBuffer[10] = iBR1; // baud
             _controller.SendMessageK2CP(sBuffer);
-            _controller.avw(0x03);
+            _controller.ReadK2CPDataMessage(3);
         }
 
         public void KeepAlive(CommandContainer[] keepAliveCommand) {
@@ -318,19 +317,19 @@ namespace DiagnoseFramework.K2CP {
         private byte[] ReadMessageKWP() {
             int startTime = ProtocolUtil.timeGetTime() + 1500;
             _controller.SetTimeouts(250, 500);
-            byte len = _controller.avv(ResourceStrings.ResolveString(-2051011538));
+            byte len = _controller.ReadByte();
             if (len == 0) {
                 return new byte[0];
             }
 
             byte bFmt = len;
-            byte target = _controller.avv(ResourceStrings.ResolveString(-2051011522));
-            byte source = _controller.avv(ResourceStrings.ResolveString(-2051011533));
+            byte target = _controller.ReadByte();
+            byte source = _controller.ReadByte();
 
             int realLen;
 
             if (bFmt == 0x80) {
-                realLen = _controller.avv(ResourceStrings.ResolveString(-2051011578));
+                realLen = _controller.ReadByte();
             } else {
                 realLen = bFmt ^ 0x80;
             }
@@ -347,7 +346,7 @@ namespace DiagnoseFramework.K2CP {
                     return new byte[0];
                 }
             }
-            buffer[buffer.GetUpperBound(0)] = _controller.avv(ResourceStrings.ResolveString(-2051011562));
+            buffer[buffer.GetUpperBound(0)] = _controller.ReadByte();
             return buffer;
         }
 
@@ -368,7 +367,7 @@ namespace DiagnoseFramework.K2CP {
                     returnBuffer[a] = _controller.ReadByte();
                 }
                 _controller.ReadByte(); //don't know why double read
-                _controller.avx();
+                _controller.PurgeRX();
                 return returnBuffer;
             }
             return new byte[0];

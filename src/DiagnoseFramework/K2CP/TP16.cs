@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DiagObjects;
 
 namespace DiagnoseFramework.K2CP {
     /// <summary>
