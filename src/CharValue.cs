@@ -51,7 +51,7 @@ internal sealed class CharValue : TypedValue
                 SetCharacter(System.Convert.ToChar(((BoolItem) other).apj()));
                 break;
             case ValueKind.Int32:
-                SetCharacter((char) ((Int32Value) other).xa());
+                SetCharacter((char) ((Int32Value) other).GetInt32());
                 break;
             case ValueKind.Int64:
                 SetCharacter((char) ((Int64Value) other).GetLongValue());
@@ -66,16 +66,16 @@ internal sealed class CharValue : TypedValue
                 SetCharacter((char) ((SingleValue) other).aoy());
                 break;
             case ValueKind.CharItem:
-                SetCharacter((char) ((CharItem) other).ha());
+                SetCharacter((char) ((CharItem) other).GetChar());
                 break;
             case ValueKind.IntPtr:
-                SetCharacter((char) (System.IntPtr) ((IntPtrValue) other).hp());
+                SetCharacter((char) (System.IntPtr) ((IntPtrValue) other).GetPointerValue());
                 break;
             case ValueKind.NativeUInt:
                 SetCharacter((char) (System.UIntPtr) ((NativeUIntValue) other).GetMagnitude());
                 break;
             case ValueKind.Object:
-                SetCharacter(System.Convert.ToChar(((ObjectValue) other).vi()));
+                SetCharacter(System.Convert.ToChar(((ObjectValue) other).GetObject()));
                 break;
             case ValueKind.Double2:
                 SetCharacter((char) ((DoubleValue2) other).zl());

@@ -22,8 +22,8 @@ internal sealed partial class ILEvaluator
                 {
                     // With unsigned set, the int bits are read as uint, so -1 counts as 4294967295
                     // and the check flags unsigned wraparound, e.g. 4294967295 + 1.
-                    uint result = (uint)((Int32Value)a).GetIntValue();
-                    uint add = (uint)((Int32Value)b).GetIntValue();
+                    uint result = (uint)((Int32Value)a).GetInt32();
+                    uint add = (uint)((Int32Value)b).GetInt32();
 
                     // With check, an overflowing sum throws OverflowException; without it, the sum
                     // wraps, e.g. 4294967295 + 1 gives 0.
@@ -33,13 +33,13 @@ internal sealed partial class ILEvaluator
                         result += add;
 
                     Int32Value sum = new Int32Value();
-                    sum.SetIntValue((int)result);
+                    sum.SetInt32((int)result);
                     return sum;
                 }
                 else
                 {
-                    int result = ((Int32Value)a).GetIntValue();
-                    int add = ((Int32Value)b).GetIntValue();
+                    int result = ((Int32Value)a).GetInt32();
+                    int add = ((Int32Value)b).GetInt32();
 
                     // Signed overflow follows the same rule, e.g. int.MaxValue + 1 throws when
                     // checked and gives int.MinValue otherwise.
@@ -49,7 +49,7 @@ internal sealed partial class ILEvaluator
                         result += add;
 
                     Int32Value sum = new Int32Value();
-                    sum.SetIntValue(result);
+                    sum.SetInt32(result);
                     return sum;
                 }
             }
@@ -60,7 +60,7 @@ internal sealed partial class ILEvaluator
                 Int64Value left = new Int64Value();
                 // The int is sign-extended even when unsigned is set, so -1 becomes -1L and not
                 // 4294967295.
-                left.SetLongValue(((Int32Value)a).GetIntValue());
+                left.SetLongValue(((Int32Value)a).GetInt32());
                 return AddLong(left, b, check, unsigned);
             }
 
@@ -75,7 +75,7 @@ internal sealed partial class ILEvaluator
                 if (eType == typeof(long) || eType == typeof(ulong))
                 {
                     Int64Value left = new Int64Value();
-                    left.SetLongValue(((Int32Value)a).GetIntValue());
+                    left.SetLongValue(((Int32Value)a).GetInt32());
                     Int64Value right = new Int64Value();
                     // Convert.ToInt64 throws OverflowException for a ulong enum value above
                     // long.MaxValue.
@@ -85,7 +85,7 @@ internal sealed partial class ILEvaluator
                 else
                 {
                     Int32Value right = new Int32Value();
-                    right.SetIntValue(Convert.ToInt32(b.GetValue()));
+                    right.SetInt32(Convert.ToInt32(b.GetValue()));
                     // The call recurses with an int on both sides, so it lands in the int + int
                     // branch with the same check and unsigned flags.
                     return Add(a, right, check, unsigned);
@@ -103,7 +103,7 @@ internal sealed partial class ILEvaluator
             if (b.GetKind() == ValueKind.Int32)
             {
                 Int64Value right = new Int64Value();
-                right.SetLongValue(((Int32Value)b).GetIntValue());
+                right.SetLongValue(((Int32Value)b).GetInt32());
                 return AddLong(a, right, check, unsigned);
             }
 
@@ -122,7 +122,7 @@ internal sealed partial class ILEvaluator
                 else
                 {
                     Int32Value right = new Int32Value();
-                    right.SetIntValue(Convert.ToInt32(b.GetValue()));
+                    right.SetInt32(Convert.ToInt32(b.GetValue()));
                     return AddLong(a, right, check, unsigned);
                 }
             }
@@ -134,7 +134,7 @@ internal sealed partial class ILEvaluator
             // Floating addition ignores check and unsigned and never throws; overflow gives
             // infinity.
             DoubleValue sum = new DoubleValue();
-            sum.SetDoubleValue(((DoubleValue)a).GetDoubleValue() + ((DoubleValue)b).GetDoubleValue());
+            sum.SetDouble(((DoubleValue)a).GetDouble() + ((DoubleValue)b).GetDouble());
             return sum;
         }
 
@@ -155,7 +155,7 @@ internal sealed partial class ILEvaluator
             else
             {
                 Int32Value left = new Int32Value();
-                left.SetIntValue(Convert.ToInt32(a.GetValue()));
+                left.SetInt32(Convert.ToInt32(a.GetValue()));
                 return Add(left, b, check, unsigned);
             }
         }
@@ -171,7 +171,7 @@ internal sealed partial class ILEvaluator
     {
         // The operand must be an Int32Value holding the token; any other kind fails at this cast
         // with InvalidCastException.
-        int token = ((Int32Value)a).GetIntValue();
+        int token = ((Int32Value)a).GetInt32();
         Type type = ResolveType(token);
         InternalLdind(type);
     }
@@ -232,9 +232,9 @@ internal sealed partial class ILEvaluator
     {
         if (a.GetKind() == ValueKind.Int32)
         {
-            int i = ((Int32Value)a).GetIntValue();
+            int i = ((Int32Value)a).GetInt32();
             Int32Value result = new Int32Value();
-            result.SetIntValue(~i);
+            result.SetInt32(~i);
             return result;
         }
 
@@ -263,7 +263,7 @@ internal sealed partial class ILEvaluator
             {
                 int i = Convert.ToInt32(a.GetValue());
                 Int32Value result = new Int32Value();
-                result.SetIntValue(~i);
+                result.SetInt32(~i);
                 return result;
             }
         }
@@ -284,7 +284,7 @@ internal sealed partial class ILEvaluator
         switch (type)
         {
             case ValueKind.Int32:
-                laddr = ((Int32Value)addr).GetIntValue();
+                laddr = ((Int32Value)addr).GetInt32();
                 break;
 
             case ValueKind.NativeInt:
@@ -317,6 +317,6 @@ internal sealed partial class ILEvaluator
         TypedValue value = PopValue();
         // The popped value is copied into the existing slot object, so the slot keeps its own
         // instance.
-        slots[(int)index.GetCharValue()].CopyFrom(value);
+        slots[(int)index.GetChar()].CopyFrom(value);
     }
 }

@@ -59,10 +59,10 @@ internal sealed class NativeUIntValue : TypedValue
             case ValueKind.Int32:
                 // A negative Int32 widens to a huge ulong, for example -1 becomes
                 // 0xFFFFFFFFFFFFFFFF. That value fits on 64-bit but overflows on 32-bit.
-                SetMagnitude((UIntPtr) (ulong) ((Int32Value) other).xa());
+                SetMagnitude((UIntPtr) (ulong) ((Int32Value) other).GetInt32());
                 break;
             case ValueKind.CharItem:
-                SetMagnitude((UIntPtr) (uint) ((CharItem) other).ha());
+                SetMagnitude((UIntPtr) (uint) ((CharItem) other).GetChar());
                 break;
             case ValueKind.UInt:
                 SetMagnitude((UIntPtr) ((UIntValue) other).GetNumber());
@@ -76,13 +76,13 @@ internal sealed class NativeUIntValue : TypedValue
                 SetMagnitude((UIntPtr) ((SingleValue) other).aoy());
                 break;
             case ValueKind.Object:
-                SetMagnitude((UIntPtr) ((ObjectValue) other).vi());
+                SetMagnitude((UIntPtr) ((ObjectValue) other).GetObject());
                 break;
             case ValueKind.Bool:
                 SetMagnitude((UIntPtr) (ulong) ((BoolValue) other).fp());
                 break;
             case ValueKind.Double:
-                SetMagnitude((UIntPtr) (ulong) ((DoubleValue) other).mg());
+                SetMagnitude((UIntPtr) (ulong) ((DoubleValue) other).GetDouble());
                 break;
             case ValueKind.Enum:
                 // Convert.ToUInt64 throws for negative enum values rather than wrapping.

@@ -50,7 +50,7 @@ internal sealed class TextValue : TypedValue
                 break;
             case ValueKind.Object:
                 // A direct cast, so an object that is not a string throws InvalidCastException.
-                SetText((string) ((ObjectValue) other).vi());
+                SetText((string) ((ObjectValue) other).GetObject());
                 break;
             default:
                 throw new ArgumentOutOfRangeException();

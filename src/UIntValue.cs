@@ -93,13 +93,13 @@ internal sealed class UIntValue : TypedValue
                 SetNumber((uint) ((Int16Value) other).mz());
                 break;
             case ValueKind.Int32:
-                SetNumber((uint) ((Int32Value) other).xa());
+                SetNumber((uint) ((Int32Value) other).GetInt32());
                 break;
             case ValueKind.Double2:
                 SetNumber((uint) ((DoubleValue2) other).zl());
                 break;
             case ValueKind.CharItem:
-                SetNumber(((CharItem) other).ha());
+                SetNumber(((CharItem) other).GetChar());
                 break;
             case ValueKind.UInt:
                 SetNumber(((UIntValue) other).GetNumber());
@@ -114,12 +114,12 @@ internal sealed class UIntValue : TypedValue
                 SetNumber(System.Convert.ToUInt32(((EnumValue) other).GetEnumValue()));
                 break;
             case ValueKind.Object:
-                SetNumber(System.Convert.ToUInt32(((ObjectValue) other).vi()));
+                SetNumber(System.Convert.ToUInt32(((ObjectValue) other).GetObject()));
                 break;
             case ValueKind.IntPtr:
                 // The IntPtr is narrowed to int first, which throws OverflowException on a 64-bit
                 // process when the value exceeds the Int32 range.
-                SetNumber((uint) (int) (System.IntPtr) ((IntPtrValue) other).hp());
+                SetNumber((uint) (int) (System.IntPtr) ((IntPtrValue) other).GetPointerValue());
                 break;
             case ValueKind.NativeUInt:
                 SetNumber((uint) (System.UIntPtr) ((NativeUIntValue) other).GetMagnitude());
@@ -128,7 +128,7 @@ internal sealed class UIntValue : TypedValue
                 SetNumber((uint) ((BoolValue) other).fp());
                 break;
             case ValueKind.Double:
-                SetNumber((uint) ((DoubleValue) other).mg());
+                SetNumber((uint) ((DoubleValue) other).GetDouble());
                 break;
             default:
                 throw new ArgumentOutOfRangeException();

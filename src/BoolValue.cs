@@ -1,0 +1,110 @@
+using System;
+
+/// <summary>
+/// Holds a boolean operand. fp() gives it as a number, 1 or 0; a number converts to true when it is
+/// not zero.
+/// </summary>
+internal sealed class BoolValue : TypedValue
+{
+    private bool _flag;
+
+    public int fp()
+    {
+        return _flag ? 1 : 0;
+    }
+
+    public void SetBool(bool value)
+    {
+        _flag = value;
+    }
+
+    [System.Runtime.CompilerServices.SpecialName]
+    public override object GetValue()
+    {
+        return _flag;
+    }
+
+    [System.Runtime.CompilerServices.SpecialName]
+    public override void SetValue(object objSource)
+    {
+        SetBool(Convert.ToBoolean(objSource));
+    }
+
+    [System.Runtime.CompilerServices.SpecialName]
+    public override ValueKind GetKind()
+    {
+        return ValueKind.Bool;
+    }
+
+    public override TypedValue Clone()
+    {
+        var cloneParameter = new BoolValue();
+        cloneParameter.SetBool(_flag);
+        cloneParameter.SetValueType(GetValueType());
+        return cloneParameter;
+    }
+
+    /// <summary>
+    /// The value type is copied before the kind switch, so an unsupported kind throws after it has
+    /// been overwritten.
+    /// </summary>
+    public override TypedValue CopyFrom(TypedValue other)
+    {
+        SetValueType(other.GetValueType());
+        switch (other.GetKind())
+        {
+            case ValueKind.BoolItem:
+                SetBool(System.Convert.ToByte(((BoolItem) other).apj()) != 0);
+                break;
+            case ValueKind.Bool:
+                SetBool(((BoolValue) other).fp() != 0);
+                break;
+            case ValueKind.Byte:
+                SetBool(((ByteValue) other).apg() != 0);
+                break;
+            case ValueKind.Char:
+                SetBool(((CharValue) other).GetCharacter() != 0);
+                break;
+            case ValueKind.CharItem:
+                SetBool(((CharItem) other).GetChar() != 0);
+                break;
+            case ValueKind.Int16:
+                SetBool(((Int16Value) other).mz() != 0);
+                break;
+            case ValueKind.Int32:
+                SetBool(((Int32Value) other).GetInt32() != 0);
+                break;
+            case ValueKind.Int64:
+                SetBool(((Int64Value) other).GetLongValue() != 0);
+                break;
+            case ValueKind.UInt:
+                SetBool(((UIntValue) other).GetNumber() != 0);
+                break;
+            case ValueKind.Double2:
+                SetBool(((DoubleValue2) other).zl() != 0);
+                break;
+            case ValueKind.Single:
+                SetBool(((SingleValue) other).aoy() != 0);
+                break;
+            case ValueKind.Double:
+                SetBool(((DoubleValue) other).GetDouble() != 0);
+                break;
+            case ValueKind.IntPtr:
+                SetBool((long) ((IntPtrValue) other).GetPointerValue() != 0);
+                break;
+            case ValueKind.NativeUInt:
+                SetBool((ulong) ((NativeUIntValue) other).GetMagnitude() != 0);
+                break;
+            case ValueKind.Enum:
+                SetBool(System.Convert.ToBoolean(((EnumValue) other).GetEnumValue()));
+                break;
+            case ValueKind.Object:
+                SetBool(System.Convert.ToBoolean(((ObjectValue) other).GetObject()));
+                break;
+            default:
+                throw new ArgumentOutOfRangeException();
+        }
+
+        return this;
+    }
+}
