@@ -61,7 +61,7 @@ internal sealed partial class ILEvaluator
                 // The int is sign-extended even when unsigned is set, so -1 becomes -1L and not
                 // 4294967295.
                 left.SetLongValue(((Int32Value)a).GetInt32());
-                return AddLong(left, b, check, unsigned);
+                return AddInt64(left, b, check, unsigned);
             }
 
             // int + enum
@@ -80,7 +80,7 @@ internal sealed partial class ILEvaluator
                     // Convert.ToInt64 throws OverflowException for a ulong enum value above
                     // long.MaxValue.
                     right.SetLongValue(Convert.ToInt64(b.GetValue()));
-                    return AddLong(left, right, check, unsigned);
+                    return AddInt64(left, right, check, unsigned);
                 }
                 else
                 {
@@ -97,14 +97,14 @@ internal sealed partial class ILEvaluator
         {
             // long + long = long
             if (b.GetKind() == ValueKind.Int64)
-                return AddLong(a, b, check, unsigned);
+                return AddInt64(a, b, check, unsigned);
 
             // long + int = long
             if (b.GetKind() == ValueKind.Int32)
             {
                 Int64Value right = new Int64Value();
                 right.SetLongValue(((Int32Value)b).GetInt32());
-                return AddLong(a, right, check, unsigned);
+                return AddInt64(a, right, check, unsigned);
             }
 
             // long + enum
@@ -117,13 +117,13 @@ internal sealed partial class ILEvaluator
                 {
                     Int64Value right = new Int64Value();
                     right.SetLongValue(Convert.ToInt64(b.GetValue()));
-                    return AddLong(a, right, check, unsigned);
+                    return AddInt64(a, right, check, unsigned);
                 }
                 else
                 {
                     Int32Value right = new Int32Value();
                     right.SetInt32(Convert.ToInt32(b.GetValue()));
-                    return AddLong(a, right, check, unsigned);
+                    return AddInt64(a, right, check, unsigned);
                 }
             }
         }
@@ -173,7 +173,7 @@ internal sealed partial class ILEvaluator
         // with InvalidCastException.
         int token = ((Int32Value)a).GetInt32();
         Type type = ResolveType(token);
-        InternalLdind(type);
+        ConvertTopToType(type);
     }
 
     /// <summary>
@@ -204,11 +204,11 @@ internal sealed partial class ILEvaluator
         }
         else if (elType.IsEnum)
         {
-            StoreEnumeration(elType, obj, addr, array);
+            SetArrayElement(elType, obj, addr, array);
         }
         else
         {
-            StoreEnumeration(typeof(int), obj, addr, array);
+            SetArrayElement(typeof(int), obj, addr, array);
         }
     }
 

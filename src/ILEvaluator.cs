@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Reflection.Emit;
+using System.Runtime.ExceptionServices;
 
 internal sealed partial class ILEvaluator
 {
@@ -1045,5 +1046,928 @@ internal sealed partial class ILEvaluator
 	private void ExecutePop(TypedValue operand)
 	{
 		PopValue();
+	}
+
+	private bool ready;
+
+	private bool stopped;
+
+	private bool initialized;
+
+	/// <summary>
+	/// True while an exception is being unwound and no catch has taken it.
+	/// </summary>
+	private bool isBusy;
+
+	/// <summary>
+	/// The position of the instruction about to run, compared against the protected ranges.
+	/// </summary>
+	private uint counter;
+
+	/// <summary>
+	/// The exception being unwound.
+	/// </summary>
+	private object context;
+
+	private uint? pendingToken;
+
+	private ExecutionEngine clock;
+
+	private readonly Module module = typeof(ILEvaluator).Module;
+
+	private MethodHeader header;
+
+	private byte[] Payload;
+
+	private TypedValue[] slots;
+
+	private TypedValue[] globals;
+
+	private Type[] genericArgs;
+
+	private Type[] typeArgs;
+
+	private TimingSettings[] methodTable;
+
+	/// <summary>
+	/// The source the method and its entries are read from.
+	/// </summary>
+	private BinaryReader source;
+
+	/// <summary>
+	/// Resolved types, fields and methods by the position of their entry.
+	/// </summary>
+	private readonly Dictionary<int, object> stringCache = new Dictionary<int, object>();
+
+	private readonly Dictionary<int, Handler> handlers = new Dictionary<int, Handler>();
+
+	private readonly Stack<PendingHandle> pendingHandles = new Stack<PendingHandle>();
+
+	private readonly Stack<TypedValue> ValueStack = new Stack<TypedValue>();
+
+	/// <summary>
+	/// One dynamic invoker per method and call form, built on the first call.
+	/// </summary>
+	private static readonly Dictionary<KeyValuePair<MethodBase, bool>, Func<object, object[], object>> invokers = new Dictionary<KeyValuePair<MethodBase, bool>, Func<object, object[], object>>();
+
+	/// <summary>
+	/// Every instruction has a code of its own and the kind of the operand that follows it.
+	/// </summary>
+	public ILEvaluator()
+	{
+		Register(1, ElementKind.None, ExecuteSwap);
+		Register(2, ElementKind.None, ConvertToIntPtrUnsigned);
+		Register(3, ElementKind.None, ExecuteShiftRightUnsigned);
+		Register(4, ElementKind.None, ExecuteDuplicate);
+		Register(5, ElementKind.None, ExecuteConvertToIntPtr);
+		Register(6, ElementKind.Target, ExecuteBranch);
+		Register(7, ElementKind.None, ExecuteStop);
+		Register(8, ElementKind.Target, BranchIfNotGreater);
+		Register(9, ElementKind.None, ConvertUnsignedToDouble);
+		Register(10, ElementKind.None, ExecuteShiftLeft);
+		Register(11, ElementKind.None, ExecuteConvertToInt16);
+		Register(12, ElementKind.Method, ExecuteCall);
+		Register(13, ElementKind.None, ExecuteCompareGreater);
+		Register(14, ElementKind.Char, ExecuteLoadIndex);
+		Register(15, ElementKind.Int32, ExecutePush);
+		Register(16, ElementKind.Target, BranchIfNotLess);
+		Register(17, ElementKind.None, ExecuteCompareLess);
+		Register(18, ElementKind.None, ExecuteSubtractUnsignedChecked);
+		Register(19, ElementKind.None, ExecuteLoadFirstArgument);
+		Register(20, ElementKind.None, ExecuteUnsupported);
+		Register(21, ElementKind.None, ExecuteNegate);
+		Register(22, ElementKind.None, ExecuteLoadTwo);
+		Register(23, ElementKind.None, ExecuteCheckFinite);
+		Register(24, ElementKind.None, ExecuteLoadElementUInt16);
+		Register(25, ElementKind.None, ExecuteLoadElementInt16);
+		Register(26, ElementKind.None, ExecuteUnsupportedPrefix);
+		Register(27, ElementKind.None, ExecuteUnsupportedOperation);
+		Register(28, ElementKind.None, ExecuteConvertToUIntPtrChecked);
+		Register(29, ElementKind.None, ExecuteConvertToUInt32Checked);
+		Register(30, ElementKind.Target, BranchIfLess);
+		Register(31, ElementKind.None, ExecuteConvertToInt64);
+		Register(32, ElementKind.None, ExecutePop);
+		Register(33, ElementKind.None, StoreInt64Element);
+		Register(34, ElementKind.Type, LoadType);
+		Register(35, ElementKind.None, StoreArrayElement2);
+		Register(36, ElementKind.None, Finish);
+		Register(37, ElementKind.None, Leave);
+		Register(38, ElementKind.Char, StoreSlot);
+		Register(39, ElementKind.Field, ExecuteLoadField);
+		Register(40, ElementKind.None, ExecuteConvertToByte);
+		Register(41, ElementKind.None, ExecuteAdd);
+		Register(42, ElementKind.None, ExecuteNot);
+		Register(43, ElementKind.None, ExecuteMultiplyInt64);
+		Register(44, ElementKind.None, ExecuteRemainderInt64);
+		Register(45, ElementKind.Target, ExecuteLeave);
+	}
+
+	private void Register(int code, ElementKind kind, Action<TypedValue> callback)
+	{
+		Handler handler = new Handler();
+		handler.Callback = callback;
+		handler.Target = new HandlerTarget(kind);
+		handlers.Add(code, handler);
+	}
+
+	/// <summary>
+	/// Loads a field's value; an instance field pops its object first.
+	/// </summary>
+	private void ExecuteLoadField(TypedValue operand)
+	{
+		FieldInfo field = ResolveField(((Int32Value)operand).GetInt32());
+		object target = field.IsStatic ? null : ResolveValue(PopValue()).GetValue();
+		PushValue(ValueFactory.CreateValue(field.GetValue(target), field.FieldType));
+	}
+
+	private void ExecuteConvertToByte(TypedValue operand)
+	{
+		ConvertToByte(false);
+	}
+
+	private void ExecuteAdd(TypedValue operand)
+	{
+		TypedValue right = PopValue();
+		TypedValue left = PopValue();
+		PushValue(Add(left, right, false, false));
+	}
+
+	private void ExecuteNot(TypedValue operand)
+	{
+		PushValue(BitwiseNot(PopValue()));
+	}
+
+	private void ExecuteMultiplyInt64(TypedValue operand)
+	{
+		TypedValue right = PopValue();
+		TypedValue left = PopValue();
+		PushValue(MultiplyInt64(left, right, false, false));
+	}
+
+	private void ExecuteRemainderInt64(TypedValue operand)
+	{
+		TypedValue right = PopValue();
+		TypedValue left = PopValue();
+		PushValue(RemainderInt64(left, right, false));
+	}
+
+	/// <summary>
+	/// Leaves a protected block for the target, running the finally blocks on the way.
+	/// </summary>
+	private void ExecuteLeave(TypedValue operand)
+	{
+		Unwind(null, ((UIntValue)operand).GetNumber());
+	}
+
+	/// <summary>
+	/// Ends a finally or fault block: the next pending handler or leave target runs, and with none
+	/// left an uncaught exception goes on to the caller, when rethrow is set.
+	/// </summary>
+	private void CheckForNull(bool rethrow)
+	{
+		isBusy &= rethrow;
+		ContinueUnwinding();
+	}
+
+	private TypedValue PopValue()
+	{
+		return ValueStack.Pop();
+	}
+
+	private void PushValue(TypedValue value)
+	{
+		ValueStack.Push(value);
+	}
+
+	private void SwapTopTwo()
+	{
+		TypedValue top = PopValue();
+		TypedValue below = PopValue();
+		PushValue(top);
+		PushValue(below);
+	}
+
+	/// <summary>
+	/// A by-ref entry gives the holder it refers to; any other entry is its own value.
+	/// </summary>
+	private TypedValue ResolveValue(TypedValue value)
+	{
+		LocalValue local = value as LocalValue;
+		if (local != null)
+		{
+			return local.GetReferencedValue();
+		}
+		ArrayIndexValue index = value as ArrayIndexValue;
+		if (index != null)
+		{
+			return ResolveValue(slots[index.GetIndex()]);
+		}
+		return value;
+	}
+
+	/// <summary>
+	/// Writes through a by-ref entry: into the holder a LocalValue refers to, or into the argument
+	/// slot an ArrayIndexValue names.
+	/// </summary>
+	private void StoreValue(TypedValue reference, TypedValue value)
+	{
+		LocalValue local = reference as LocalValue;
+		if (local != null)
+		{
+			local.GetReferencedValue().CopyFrom(value);
+			return;
+		}
+		TypedValue slot = slots[((ArrayIndexValue)reference).GetIndex()];
+		if (slot.IsEmpty())
+		{
+			StoreValue(slot, value);
+			return;
+		}
+		slot.CopyFrom(value);
+	}
+
+	/// <summary>
+	/// The name is the Ascii85 text of the method's position in the source, a little-endian Int32.
+	/// There stand its parameters, its return type, its locals, its exception clauses and its
+	/// instruction bytes, each section closed by a zero byte.
+	/// </summary>
+	private void LoadStream(string name, Stream stream)
+	{
+		source = new BinaryReader(stream);
+		stream.Position = BitConverter.ToInt32(Ascii85Decoder.Decode(name), 0);
+		header = new MethodHeader();
+		header.SetSecondaryItems(ReadTags(source));
+		ReadTerminator(source);
+		header.SetLimit(source.ReadInt32());
+		ReadTerminator(source);
+		header.SetRecords(ReadRecords(source));
+		ReadTerminator(source);
+		methodTable = new TimingSettings[(int)source.ReadInt16()];
+		for (int i = 0; i < methodTable.Length; i++)
+		{
+			TimingSettings clause = new TimingSettings();
+			clause.SetSource((Endpoint)source.ReadByte());
+			clause.SetMinDelay(source.ReadUInt32());
+			clause.SetMaxDelay(source.ReadUInt32());
+			clause.SetGuardTime(source.ReadUInt32());
+			clause.SetHoldTime(source.ReadUInt32());
+			clause.SetCount(source.ReadInt32());
+			methodTable[i] = clause;
+		}
+		ReadTerminator(source);
+		Payload = source.ReadBytes(source.ReadInt32());
+		ReadTerminator(source);
+		initialized = true;
+	}
+
+	private TypedRecord ReadRecord(BinaryReader reader)
+	{
+		TypedRecord record = new TypedRecord();
+		record.SetTypeToken(reader.ReadInt32());
+		return record;
+	}
+
+	private EntryRecord ReadEntry(int token)
+	{
+		source.BaseStream.Position = token;
+		return ReadEntry(source);
+	}
+
+	/// <summary>
+	/// A kind byte, then a token, or a DiagnosticFrame byte and the data of that frame. Entries
+	/// inside data are tokens holding the position of another entry.
+	/// </summary>
+	private EntryRecord ReadEntry(BinaryReader reader)
+	{
+		EntryRecord entry = new EntryRecord();
+		entry.SetEntryKind((EntryKind)reader.ReadByte());
+		if (entry.GetEntryKind() == EntryKind.Token)
+		{
+			entry.SetToken(reader.ReadInt32());
+			return entry;
+		}
+		switch ((DiagnosticFrame)reader.ReadByte())
+		{
+		case DiagnosticFrame.Group:
+		{
+			ItemGroup group = new ItemGroup();
+			group.SetLabel(reader.ReadString());
+			group.SetStartIndex(reader.ReadInt32());
+			group.SetEndIndex(reader.ReadInt32());
+			group.SetItems(ReadEntries(reader));
+			entry.SetData(group);
+			break;
+		}
+		case DiagnosticFrame.Field:
+		{
+			FieldReference field = new FieldReference();
+			field.SetDeclaringEntry(ReadEntry(reader));
+			field.SetStatic(reader.ReadBoolean());
+			field.SetName(reader.ReadString());
+			entry.SetData(field);
+			break;
+		}
+		case DiagnosticFrame.Method:
+		{
+			MethodReference method = new MethodReference();
+			method.SetDeclaringEntry(ReadEntry(reader));
+			method.SetStatic(reader.ReadBoolean());
+			method.SetName(reader.ReadString());
+			method.SetParameterEntries(ReadEntries(reader));
+			entry.SetData(method);
+			break;
+		}
+		case DiagnosticFrame.String:
+			entry.SetData(reader.ReadString());
+			break;
+		default:
+			throw new InvalidDataException();
+		}
+		return entry;
+	}
+
+	private EntryRecord[] ReadEntries(BinaryReader reader)
+	{
+		EntryRecord[] entries = new EntryRecord[(int)reader.ReadInt16()];
+		for (int i = 0; i < entries.Length; i++)
+		{
+			entries[i] = ReadEntry(reader);
+		}
+		return entries;
+	}
+
+	/// <summary>
+	/// A type by name takes its generic arguments from the group's items; a start or end index
+	/// names a generic parameter of the type or of the method instead. Cached like ResolveField.
+	/// </summary>
+	private Type ResolveType(int token)
+	{
+		lock (stringCache)
+		{
+			bool cacheEnabled = initialized;
+			object cached;
+			if (cacheEnabled && stringCache.TryGetValue(token, out cached))
+			{
+				return (Type)cached;
+			}
+			EntryRecord entry = ReadEntry(token);
+			if (entry.GetEntryKind() == EntryKind.Token)
+			{
+				return module.ResolveType(entry.GetToken(), typeArgs, genericArgs);
+			}
+			ItemGroup group = (ItemGroup)entry.GetData();
+			Type type;
+			if (group.GetStartIndex() >= 0)
+			{
+				type = typeArgs[group.GetStartIndex()];
+			}
+			else if (group.GetEndIndex() >= 0)
+			{
+				type = genericArgs[group.GetEndIndex()];
+			}
+			else
+			{
+				type = Type.GetType(group.GetLabel(), true);
+				if (group.GetItems().Length > 0)
+				{
+					type = type.MakeGenericType(Array.ConvertAll(group.GetItems(), item => ResolveType(item.GetToken())));
+				}
+			}
+			if (cacheEnabled)
+			{
+				stringCache.Add(token, type);
+			}
+			return type;
+		}
+	}
+
+	/// <summary>
+	/// A method reference names a method, or with the constructor name a constructor, by its
+	/// parameter types. Cached like ResolveField.
+	/// </summary>
+	private MethodBase ResolveMethodBase(int token)
+	{
+		lock (stringCache)
+		{
+			bool cacheEnabled = initialized;
+			object cached;
+			if (cacheEnabled && stringCache.TryGetValue(token, out cached))
+			{
+				return (MethodBase)cached;
+			}
+			EntryRecord entry = ReadEntry(token);
+			if (entry.GetEntryKind() == EntryKind.Token)
+			{
+				return module.ResolveMethod(entry.GetToken(), typeArgs, genericArgs);
+			}
+			MethodReference reference = (MethodReference)entry.GetData();
+			Type declaringType = ResolveType(reference.GetDeclaringEntry().GetToken());
+			Type[] parameterTypes = Array.ConvertAll(reference.GetParameterEntries(), item => ResolveType(item.GetToken()));
+			BindingFlags flags = BindingFlags.Public | BindingFlags.NonPublic;
+			flags = (reference.IsStatic() ? (BindingFlags.Static | flags) : (BindingFlags.Instance | flags));
+			MethodBase method;
+			if (reference.GetName() == ConstructorInfo.ConstructorName)
+			{
+				method = declaringType.GetConstructor(flags, null, parameterTypes, null);
+			}
+			else
+			{
+				method = declaringType.GetMethod(reference.GetName(), flags, null, parameterTypes, null);
+			}
+			if (cacheEnabled)
+			{
+				stringCache.Add(token, method);
+			}
+			return method;
+		}
+	}
+
+	/// <summary>
+	/// One slot a parameter, holding the caller's argument. A by-ref parameter's slot is a
+	/// LocalValue, whose holder Execute copies back into the caller's array.
+	/// </summary>
+	private TypedValue[] BuildArguments(object[] arguments)
+	{
+		ValueTag[] tags = header.GetSecondaryItems();
+		TypedValue[] result = new TypedValue[tags.Length];
+		for (int i = 0; i < tags.Length; i++)
+		{
+			Type type = ResolveType(tags[i].GetTypeToken());
+			if (tags[i].GetFlag())
+			{
+				LocalValue local = new LocalValue();
+				local.SetReferencedValue(ValueFactory.CreateValue(arguments[i], type.GetElementType()));
+				result[i] = local;
+			}
+			else
+			{
+				result[i] = ValueFactory.CreateValue(arguments[i], type);
+			}
+		}
+		return result;
+	}
+
+	private TypedValue[] CreateLocals()
+	{
+		TypedRecord[] records = header.GetRecords();
+		TypedValue[] locals = new TypedValue[records.Length];
+		for (int i = 0; i < records.Length; i++)
+		{
+			locals[i] = ValueFactory.CreateValue(null, ResolveType(records[i].GetTypeToken()));
+		}
+		return locals;
+	}
+
+	/// <summary>
+	/// Runs instructions until ExecuteStop, moving to a pending target before the next one. An
+	/// exception thrown by an instruction is unwound through the clauses; one that none catches
+	/// leaves this method.
+	/// </summary>
+	private void RunWithRecovery()
+	{
+		while (!stopped)
+		{
+			try
+			{
+				if (pendingToken.HasValue)
+				{
+					counter = pendingToken.Value;
+					clock.GetStream().SetPosition(counter);
+					pendingToken = null;
+				}
+				InvokeHandler();
+			}
+			catch (Exception ex)
+			{
+				Unwind(ex, 0);
+			}
+		}
+	}
+
+	private void SetPendingTarget(uint target)
+	{
+		pendingToken = target;
+	}
+
+	/// <summary>
+	/// A protected range starts at its first instruction and ends before the position past it.
+	/// </summary>
+	private static bool IsInRange(uint position, uint start, uint end)
+	{
+		return position >= start && position < end;
+	}
+
+	private void ThrowException(object exception)
+	{
+		ExceptionDispatchInfo.Capture((Exception)exception).Throw();
+	}
+
+	private void SerializeException(Exception exception)
+	{
+		Trace(Convert.ToString(exception));
+	}
+
+	/// <summary>
+	/// Nullable members and constructors are answered without an invoker; any other method runs
+	/// through its dynamic invoker, which copies by-ref arguments back into the array.
+	/// </summary>
+	private object InvokeCachedMethod(MethodBase method, object target, object[] arguments, bool virtualCall)
+	{
+		object result = null;
+		if (TryInvokeNullableMember(method, target, ref result))
+		{
+			return result;
+		}
+		if (method.IsConstructor)
+		{
+			return InvokeOrCreate(method, target, arguments);
+		}
+		KeyValuePair<MethodBase, bool> key = new KeyValuePair<MethodBase, bool>(method, virtualCall);
+		Func<object, object[], object> invoker;
+		lock (invokers)
+		{
+			if (!invokers.TryGetValue(key, out invoker))
+			{
+				invoker = BuildInvoker((MethodInfo)method, virtualCall);
+				invokers.Add(key, invoker);
+			}
+		}
+		return invoker(target, arguments);
+	}
+
+	private static Func<object, object[], object> BuildInvoker(MethodInfo method, bool virtualCall)
+	{
+		DynamicMethod dynamicMethod = new DynamicMethod(string.Empty, typeof(object), new Type[] { typeof(object), typeof(object[]) }, typeof(ILEvaluator).Module, true);
+		ILGenerator generator = dynamicMethod.GetILGenerator();
+		ParameterInfo[] parameters = method.GetParameters();
+		LocalBuilder[] references = new LocalBuilder[parameters.Length];
+		if (!method.IsStatic)
+		{
+			generator.Emit(OpCodes.Ldarg_0);
+			generator.Emit(method.DeclaringType.IsValueType ? OpCodes.Unbox : OpCodes.Castclass, method.DeclaringType);
+		}
+		for (int i = 0; i < parameters.Length; i++)
+		{
+			Type type = parameters[i].ParameterType;
+			Type elementType = type.IsByRef ? type.GetElementType() : type;
+			generator.Emit(OpCodes.Ldarg_1);
+			EmitLoadConstant(generator, i);
+			generator.Emit(OpCodes.Ldelem_Ref);
+			generator.Emit(elementType.IsValueType ? OpCodes.Unbox_Any : OpCodes.Castclass, elementType);
+			if (type.IsByRef)
+			{
+				references[i] = generator.DeclareLocal(elementType);
+				generator.Emit(OpCodes.Stloc, references[i]);
+				generator.Emit(OpCodes.Ldloca, references[i]);
+			}
+		}
+		generator.Emit((virtualCall && method.IsVirtual) ? OpCodes.Callvirt : OpCodes.Call, method);
+		if (method.ReturnType == typeof(void))
+		{
+			generator.Emit(OpCodes.Ldnull);
+		}
+		else if (method.ReturnType.IsValueType)
+		{
+			generator.Emit(OpCodes.Box, method.ReturnType);
+		}
+		for (int i = 0; i < references.Length; i++)
+		{
+			if (references[i] != null)
+			{
+				generator.Emit(OpCodes.Ldarg_1);
+				EmitLoadConstant(generator, i);
+				generator.Emit(OpCodes.Ldloc, references[i]);
+				if (references[i].LocalType.IsValueType)
+				{
+					generator.Emit(OpCodes.Box, references[i].LocalType);
+				}
+				generator.Emit(OpCodes.Stelem_Ref);
+			}
+		}
+		generator.Emit(OpCodes.Ret);
+		return (Func<object, object[], object>)dynamicMethod.CreateDelegate(typeof(Func<object, object[], object>));
+	}
+
+	/// <summary>
+	/// An enum becomes the Int32 or Int64 of its underlying width; any other value is returned
+	/// as it is.
+	/// </summary>
+	private static TypedValue WidenEnum(TypedValue value)
+	{
+		if (value.GetKind() != ValueKind.Enum)
+		{
+			return value;
+		}
+		Type underlyingType = Enum.GetUnderlyingType(value.GetValue().GetType());
+		if (underlyingType != typeof(long) && underlyingType != typeof(ulong))
+		{
+			Int32Value narrow = new Int32Value();
+			narrow.SetInt32(Convert.ToInt32(value.GetValue()));
+			return narrow;
+		}
+		Int64Value wide = new Int64Value();
+		wide.SetLongValue(Convert.ToInt64(value.GetValue()));
+		return wide;
+	}
+
+	/// <summary>
+	/// An Int32 is sign-extended to Int64, as Add does; only Int32 and Int64 are accepted.
+	/// </summary>
+	private static TypedValue WidenInt32(TypedValue value)
+	{
+		if (value.GetKind() == ValueKind.Int64)
+		{
+			return value;
+		}
+		if (value.GetKind() != ValueKind.Int32)
+		{
+			throw new InvalidOperationException();
+		}
+		Int64Value wide = new Int64Value();
+		wide.SetLongValue(((Int32Value)value).GetInt32());
+		return wide;
+	}
+
+	/// <summary>
+	/// Int32 - Int32 stays Int32, doubles stay double, and any mix with Int64 goes through
+	/// SubtractInt64. Unsigned reads the int bits as uint, so a checked 0 - 1 throws.
+	/// </summary>
+	private static TypedValue SubtractValues(TypedValue left, TypedValue right, bool checkOverflow, bool unsigned)
+	{
+		left = WidenEnum(left);
+		right = WidenEnum(right);
+		if (left.GetKind() == ValueKind.Int32 && right.GetKind() == ValueKind.Int32)
+		{
+			int a = ((Int32Value)left).GetInt32();
+			int b = ((Int32Value)right).GetInt32();
+			int difference;
+			if (unsigned)
+			{
+				difference = (int)(checkOverflow ? checked((uint)a - (uint)b) : ((uint)a - (uint)b));
+			}
+			else
+			{
+				difference = (checkOverflow ? checked(a - b) : (a - b));
+			}
+			Int32Value result = new Int32Value();
+			result.SetInt32(difference);
+			return result;
+		}
+		if (left.GetKind() == ValueKind.Double && right.GetKind() == ValueKind.Double)
+		{
+			DoubleValue result = new DoubleValue();
+			result.SetDouble(((DoubleValue)left).GetDouble() - ((DoubleValue)right).GetDouble());
+			return result;
+		}
+		return SubtractInt64(WidenInt32(left), WidenInt32(right), checkOverflow, unsigned);
+	}
+
+	/// <summary>
+	/// As ShiftLeft, with the unsigned variant shifting in zeros.
+	/// </summary>
+	private TypedValue ShiftRight(TypedValue value, TypedValue shift, bool unsigned)
+	{
+		if (shift.GetKind() == ValueKind.Enum)
+		{
+			Int32Value amount = new Int32Value();
+			amount.SetInt32(Convert.ToInt32(shift.GetValue()));
+			return ShiftRight(value, amount, unsigned);
+		}
+		if (shift.GetKind() == ValueKind.Int32)
+		{
+			int count = ((Int32Value)shift).GetInt32();
+			value = WidenEnum(value);
+			if (value.GetKind() == ValueKind.Int32)
+			{
+				int number = ((Int32Value)value).GetInt32();
+				Int32Value result = new Int32Value();
+				result.SetInt32(unsigned ? (int)((uint)number >> count) : (number >> count));
+				return result;
+			}
+			if (value.GetKind() == ValueKind.Int64)
+			{
+				long number = ((Int64Value)value).GetLongValue();
+				Int64Value result = new Int64Value();
+				result.SetLongValue(unsigned ? (long)((ulong)number >> count) : (number >> count));
+				return result;
+			}
+		}
+		throw new InvalidOperationException();
+	}
+
+	private static TypedValue EmitNegate(TypedValue value)
+	{
+		value = WidenEnum(value);
+		switch (value.GetKind())
+		{
+		case ValueKind.Int32:
+		{
+			Int32Value result = new Int32Value();
+			result.SetInt32(-((Int32Value)value).GetInt32());
+			return result;
+		}
+		case ValueKind.Int64:
+		{
+			Int64Value result = new Int64Value();
+			result.SetLongValue(-((Int64Value)value).GetLongValue());
+			return result;
+		}
+		case ValueKind.Double:
+		{
+			DoubleValue result = new DoubleValue();
+			result.SetDouble(-((DoubleValue)value).GetDouble());
+			return result;
+		}
+		default:
+			throw new InvalidOperationException();
+		}
+	}
+
+	/// <summary>
+	/// The order of two values, or null when a double is NaN. Unsigned reads integer bits as
+	/// unsigned; objects order only null before non-null, for the not-null test.
+	/// </summary>
+	private static int? CompareNumbers(TypedValue left, TypedValue right, bool unsigned)
+	{
+		left = WidenEnum(left);
+		right = WidenEnum(right);
+		if (left.GetKind() == ValueKind.Double && right.GetKind() == ValueKind.Double)
+		{
+			double a = ((DoubleValue)left).GetDouble();
+			double b = ((DoubleValue)right).GetDouble();
+			if (double.IsNaN(a) || double.IsNaN(b))
+			{
+				return null;
+			}
+			return a.CompareTo(b);
+		}
+		if (left.GetKind() == ValueKind.Object && right.GetKind() == ValueKind.Object)
+		{
+			return (left.GetValue() != null).CompareTo(right.GetValue() != null);
+		}
+		if (left.GetKind() == ValueKind.Int32 && right.GetKind() == ValueKind.Int32)
+		{
+			int a = ((Int32Value)left).GetInt32();
+			int b = ((Int32Value)right).GetInt32();
+			return unsigned ? ((uint)a).CompareTo((uint)b) : a.CompareTo(b);
+		}
+		long wideA = ((Int64Value)WidenInt32(left)).GetLongValue();
+		long wideB = ((Int64Value)WidenInt32(right)).GetLongValue();
+		return unsigned ? ((ulong)wideA).CompareTo((ulong)wideB) : wideA.CompareTo(wideB);
+	}
+
+	/// <summary>
+	/// Signed, and false when a double is NaN.
+	/// </summary>
+	private static bool IsGreaterThan(TypedValue left, TypedValue right)
+	{
+		return CompareNumbers(left, right, false) > 0;
+	}
+
+	/// <summary>
+	/// Unsigned, and true when a double is NaN.
+	/// </summary>
+	private static bool CompareValues(TypedValue left, TypedValue right)
+	{
+		int? order = CompareNumbers(left, right, true);
+		return !order.HasValue || order.Value > 0;
+	}
+
+	/// <summary>
+	/// Signed, and false when a double is NaN.
+	/// </summary>
+	private static bool IsLessThan(TypedValue left, TypedValue right)
+	{
+		return CompareNumbers(left, right, false) < 0;
+	}
+
+	/// <summary>
+	/// Signed, and true when a double is NaN, so that a branch on its negation is taken only for
+	/// ordered values.
+	/// </summary>
+	private static bool IsLessThan2(TypedValue left, TypedValue right)
+	{
+		int? order = CompareNumbers(left, right, false);
+		return !order.HasValue || order.Value < 0;
+	}
+
+	/// <summary>
+	/// As ConvertToByte, to a short that the stack holds as Int32. Checked, the source is read as
+	/// signed.
+	/// </summary>
+	private void ConvertToInt16(bool checkOverflow)
+	{
+		TypedValue value = WidenEnum(PopValue());
+		short result;
+		switch (value.GetKind())
+		{
+		case ValueKind.Double:
+			result = checkOverflow ? checked((short)((DoubleValue)value).GetDouble()) : (short)((DoubleValue)value).GetDouble();
+			break;
+		case ValueKind.Int32:
+			result = checkOverflow ? checked((short)((Int32Value)value).GetInt32()) : (short)((Int32Value)value).GetInt32();
+			break;
+		case ValueKind.Int64:
+			result = checkOverflow ? checked((short)((Int64Value)value).GetLongValue()) : (short)((Int64Value)value).GetLongValue();
+			break;
+		default:
+			throw new InvalidOperationException();
+		}
+		Int32Value converted = new Int32Value();
+		converted.SetInt32(result);
+		PushValue(converted);
+	}
+
+	/// <summary>
+	/// An Int32 is sign-extended; a double is truncated, and checked throws when it is out of
+	/// range.
+	/// </summary>
+	private void ConvertTopToInt64(bool checkOverflow)
+	{
+		TypedValue value = WidenEnum(PopValue());
+		long result;
+		switch (value.GetKind())
+		{
+		case ValueKind.Double:
+			result = checkOverflow ? checked((long)((DoubleValue)value).GetDouble()) : (long)((DoubleValue)value).GetDouble();
+			break;
+		case ValueKind.Int32:
+			result = ((Int32Value)value).GetInt32();
+			break;
+		case ValueKind.Int64:
+			result = ((Int64Value)value).GetLongValue();
+			break;
+		default:
+			throw new InvalidOperationException();
+		}
+		Int64Value converted = new Int64Value();
+		converted.SetLongValue(result);
+		PushValue(converted);
+	}
+
+	/// <summary>
+	/// Checked, a negative source throws OverflowException; unchecked, it is sign-extended and
+	/// read as unsigned.
+	/// </summary>
+	private void EmitConvertToUIntPtr(bool checkOverflow)
+	{
+		TypedValue value = WidenEnum(PopValue());
+		ulong result;
+		switch (value.GetKind())
+		{
+		case ValueKind.Double:
+			result = checkOverflow ? checked((ulong)((DoubleValue)value).GetDouble()) : (ulong)((DoubleValue)value).GetDouble();
+			break;
+		case ValueKind.Int32:
+			result = checkOverflow ? checked((ulong)((Int32Value)value).GetInt32()) : (ulong)((Int32Value)value).GetInt32();
+			break;
+		case ValueKind.Int64:
+			result = checkOverflow ? checked((ulong)((Int64Value)value).GetLongValue()) : (ulong)((Int64Value)value).GetLongValue();
+			break;
+		default:
+			throw new InvalidOperationException();
+		}
+		NativeUIntValue converted = new NativeUIntValue();
+		converted.SetMagnitude(new UIntPtr(result));
+		PushValue(converted);
+	}
+
+	/// <summary>
+	/// Checked, a negative source or one beyond 32 bits throws OverflowException. The result is
+	/// held as Int32, as the stack holds it.
+	/// </summary>
+	private void EmitConvertToUInt32(bool checkOverflow)
+	{
+		TypedValue value = WidenEnum(PopValue());
+		uint result;
+		switch (value.GetKind())
+		{
+		case ValueKind.Double:
+			result = checkOverflow ? checked((uint)((DoubleValue)value).GetDouble()) : (uint)((DoubleValue)value).GetDouble();
+			break;
+		case ValueKind.Int32:
+			result = checkOverflow ? checked((uint)((Int32Value)value).GetInt32()) : (uint)((Int32Value)value).GetInt32();
+			break;
+		case ValueKind.Int64:
+			result = checkOverflow ? checked((uint)((Int64Value)value).GetLongValue()) : (uint)((Int64Value)value).GetLongValue();
+			break;
+		default:
+			throw new InvalidOperationException();
+		}
+		Int32Value converted = new Int32Value();
+		converted.SetInt32((int)result);
+		PushValue(converted);
+	}
+
+	/// <summary>
+	/// The stack holds array, then index. The element is read as the given type and pushed as
+	/// Int32.
+	/// </summary>
+	private void LoadArrayElement(Type type)
+	{
+		long index = PopInt64();
+		Array array = (Array)PopValue().GetValue();
+		object element = ValueFactory.CreateValue(array.GetValue(index), type).GetValue();
+		PushValue(ValueFactory.CreateValue(element, typeof(int)));
 	}
 }

@@ -1,0 +1,29 @@
+/// <summary>
+/// A parameter of an encoded method: the position of its type's entry, and whether it is by-ref.
+/// </summary>
+internal sealed class ValueTag
+{
+    private int _typeToken;
+
+    private bool _flag;
+
+    public int GetTypeToken()
+    {
+        return _typeToken;
+    }
+
+    public void SetTypeToken(int value)
+    {
+        _typeToken = value;
+    }
+
+    public bool GetFlag()
+    {
+        return _flag;
+    }
+
+    public void SetFlag(bool value)
+    {
+        _flag = value;
+    }
+}
