@@ -167,7 +167,7 @@ internal sealed partial class ILEvaluator
 			pointer = new IntPtr(checked((long)((DoubleValue)value).GetDouble()));
 			break;
 		case ValueKind.Int32:
-			pointer = new IntPtr(checked((long)(uint)((Int32Value)value).GetInt32()));
+			pointer = new IntPtr(checked((long)unchecked((uint)((Int32Value)value).GetInt32())));
 			break;
 		case ValueKind.Int64:
 			pointer = new IntPtr(checked((long)(ulong)((Int64Value)value).GetLongValue()));

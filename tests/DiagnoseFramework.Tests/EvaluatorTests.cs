@@ -141,11 +141,13 @@ namespace DiagnoseFramework.Tests
             var stream = new MethodStream();
             var subtract = stream.Define(typeof(int), new[] { typeof(int) }, new Code().Op(Op.LoadFirstArgument).Op(Op.Push, 1).Op(Op.SubtractUnsignedChecked).Op(Op.Stop));
             var convert = stream.Define(typeof(uint), new[] { typeof(int) }, new Code().Op(Op.LoadFirstArgument).Op(Op.ConvertToUInt32Checked).Op(Op.Stop));
+            var pointer = stream.Define(typeof(IntPtr), new[] { typeof(int) }, new Code().Op(Op.LoadFirstArgument).Op(Op.ConvertToIntPtrUnsigned).Op(Op.Stop));
 
             Assert.Equal(4, Run(stream, subtract, 5));
             Assert.Throws<OverflowException>(() => Run(stream, subtract, 0));
             Assert.Equal(7u, Run(stream, convert, 7));
             Assert.Throws<OverflowException>(() => Run(stream, convert, -1));
+            Assert.Equal(new IntPtr(4294967295L), Run(stream, pointer, -1));
         }
 
         [Fact]

@@ -100,11 +100,12 @@ namespace DiagnoseFramework.Tests
             var config = new ProtocolConfig { MessageAddress = 0x12, ToolAddress = 0xF1, CurrentKWPFastStatus = KWPFastStatus.InitializedCAN };
             var protocol = new KWPFast(config, new MicroCAN2(adapter, 1));
 
-            Assert.Equal(reply, protocol.SendRead(new byte[] { 0x21, 1, 2, 3, 4, 5, 6, 7 }));
+            Assert.Equal(reply, protocol.SendRead(new byte[] { 0x21, 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11 }));
             Assert.Equal(new[]
             {
-                Can(tester, 0x12, 0x10, 0x08, 0x21, 1, 2, 3, 4),
-                Can(tester, 0x12, 0x21, 5, 6, 7, 0xFF, 0xFF, 0xFF),
+                Can(tester, 0x12, 0x10, 0x0C, 0x21, 1, 2, 3, 4),
+                Can(tester, 0x12, 0x21, 5, 6, 7, 8, 9, 10),
+                Can(tester, 0x12, 0x22, 11, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF),
                 Can(tester, 0x12, 0x30, 0x00, 0x02)
             }, adapter.Written);
         }

@@ -422,8 +422,8 @@ namespace DiagnoseFramework.K2CP {
                 return;
             }
             // CAN Multi Frame:
-            int totalPackets = dataToSend.Length / 6;
-            if ((dataToSend.Length - (totalPackets * 6)) > 0) {
+            int totalPackets = (dataToSend.Length + 1) / 6;
+            if ((dataToSend.Length + 1 - (totalPackets * 6)) > 0) {
                 totalPackets++;
             }
             int dataCounter = 0;
