@@ -123,7 +123,9 @@ internal sealed partial class ILEvaluator
                 {
                     Int32Value right = new Int32Value();
                     right.SetInt32(Convert.ToInt32(b.GetValue()));
-                    return AddInt64(a, right, check, unsigned);
+                    // The call recurses with an int on the right, so it lands in the long + int
+                    // branch, which widens it.
+                    return Add(a, right, check, unsigned);
                 }
             }
         }

@@ -561,7 +561,12 @@ internal sealed partial class ILEvaluator
 		{
 			StoreValue(reference.Value, ValueFactory.CreateValue(arguments[reference.Key], null));
 		}
-		PushValue(ValueFactory.CreateValue(result, declaringType));
+		// A constructor gives its declaring type; a void method leaves nothing on the stack.
+		Type resultType = method.IsConstructor ? declaringType : ((MethodInfo)method).ReturnType;
+		if (resultType != typeof(void))
+		{
+			PushValue(ValueFactory.CreateValue(result, resultType));
+		}
 	}
 
 	public void SetReady(bool value)

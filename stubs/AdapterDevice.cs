@@ -4,13 +4,15 @@ using System.Collections.Generic;
 /// Stand-in for a device: the adapter hardware with the vehicle unit behind it, which is not
 /// rebuilt here. It plays back a script of the byte blocks the device sends, in order: the next
 /// block is released when the device is read from after it was last written to, so one block
-/// answers one write and may hold several messages. Every write is recorded.
+/// answers one write and may hold several messages. Every write is recorded, and so is the
+/// timeout of the last read.
 /// </summary>
 public class AdapterDevice
 {
     public readonly List<byte[]> Written = new List<byte[]>();
     public int PortNumber;
     public bool Dtr;
+    public int ReadTimeout;
 
     private readonly Queue<byte[]> _script;
     private readonly Queue<byte> _released = new Queue<byte>();
@@ -37,6 +39,7 @@ public class AdapterDevice
     /// </summary>
     public int ReadByte(int timeout)
     {
+        ReadTimeout = timeout;
         if (_writtenSinceRead && _script.Count > 0)
         {
             foreach (var value in _script.Dequeue())

@@ -14,6 +14,8 @@ namespace DiagnoseFramework.Tests
 
         public static int Seed = 5;
 
+        public static DayOfWeek Day = DayOfWeek.Friday;
+
         public static void Twice(ref int value)
         {
             value *= 2;
@@ -73,6 +75,20 @@ namespace DiagnoseFramework.Tests
         }
 
         [Fact]
+        public void CallPushesResultOfReturnTypeAndNothingForVoid()
+        {
+            var stream = new MethodStream();
+            var record = stream.Method(typeof(EvaluatorTests), nameof(Record), true, typeof(int));
+            var abs = stream.Method(typeof(Math), nameof(Math.Abs), true, typeof(int));
+            var code = new Code().Op(Op.Push, 2).Op(Op.Push, 7).Op(Op.Call, record).Op(Op.Push, -3).Op(Op.Call, abs).Op(Op.Add).Op(Op.Stop);
+            var name = stream.Define(typeof(int), Type.EmptyTypes, code);
+
+            Steps.Clear();
+            Assert.Equal(5, Run(stream, name));
+            Assert.Equal(new[] { 7 }, Steps);
+        }
+
+        [Fact]
         public void LoadsStaticFieldByName()
         {
             var stream = new MethodStream();
@@ -83,11 +99,21 @@ namespace DiagnoseFramework.Tests
         }
 
         [Fact]
+        public void AddsIntEnumToLong()
+        {
+            var stream = new MethodStream();
+            var day = stream.Field(typeof(EvaluatorTests), nameof(Day), true);
+            var name = stream.Define(typeof(long), new[] { typeof(long) }, new Code().Op(Op.LoadFirstArgument).Op(Op.LoadField, day).Op(Op.Add).Op(Op.Stop));
+
+            Assert.Equal(15L, Run(stream, name, 10L));
+        }
+
+        [Fact]
         public void ByRefArgumentIsCopiedBackIntoCallersArray()
         {
             var stream = new MethodStream();
             var twice = stream.Method(typeof(EvaluatorTests), nameof(Twice), true, typeof(int).MakeByRefType());
-            var code = new Code().Op(Op.LoadFirstArgument).Op(Op.Call, twice).Op(Op.Pop).Op(Op.Stop);
+            var code = new Code().Op(Op.LoadFirstArgument).Op(Op.Call, twice).Op(Op.Stop);
             var name = stream.Define(typeof(void), new[] { typeof(int).MakeByRefType() }, code);
             var arguments = new object[] { 21 };
 
@@ -101,7 +127,7 @@ namespace DiagnoseFramework.Tests
             var stream = new MethodStream();
             var fail = stream.Method(typeof(EvaluatorTests), nameof(Fail), true, typeof(int));
             var code = new Code()
-                .Label("try").Op(Op.LoadFirstArgument).Op(Op.Call, fail).Op(Op.Pop).Jump(Op.Leave, "end")
+                .Label("try").Op(Op.LoadFirstArgument).Op(Op.Call, fail).Jump(Op.Leave, "end")
                 .Label("catch").Op(Op.Pop).Op(Op.Push, 7).Op(Op.Stop)
                 .Label("end").Op(Op.Push, 0).Op(Op.Stop);
             var name = stream.Define(typeof(int), new[] { typeof(int) }, code, (Endpoint.Catch, "try", "catch", "catch", stream.Type(typeof(ArgumentException))));
@@ -119,9 +145,9 @@ namespace DiagnoseFramework.Tests
             var fail = stream.Method(typeof(EvaluatorTests), nameof(Fail), true, typeof(int));
             var record = stream.Method(typeof(EvaluatorTests), nameof(Record), true, typeof(int));
             var code = new Code()
-                .Label("try").Op(Op.LoadFirstArgument).Op(Op.Call, fail).Op(Op.Pop).Jump(Op.Leave, "end")
-                .Label("finally").Op(Op.Push, 1).Op(Op.Call, record).Op(Op.Pop).Op(Op.EndFinally)
-                .Label("fault").Op(Op.Push, 2).Op(Op.Call, record).Op(Op.Pop).Op(Op.EndFinally)
+                .Label("try").Op(Op.LoadFirstArgument).Op(Op.Call, fail).Jump(Op.Leave, "end")
+                .Label("finally").Op(Op.Push, 1).Op(Op.Call, record).Op(Op.EndFinally)
+                .Label("fault").Op(Op.Push, 2).Op(Op.Call, record).Op(Op.EndFinally)
                 .Label("end").Op(Op.Push, 5).Op(Op.Stop);
             var name = stream.Define(typeof(int), new[] { typeof(int) }, code,
                 (Endpoint.Finally, "try", "finally", "finally", 0), (Endpoint.Fault, "try", "finally", "fault", 0));

@@ -12,7 +12,7 @@ namespace DiagnoseFramework.Tests
     {
         public const int ConvertToIntPtrUnsigned = 2, Duplicate = 4, Branch = 6, Stop = 7, ShiftLeft = 10, Call = 12, Push = 15,
             SubtractUnsignedChecked = 18, LoadFirstArgument = 19, Negate = 21, LoadTwo = 22,
-            ConvertToUInt32Checked = 29, BranchIfLess = 30, Pop = 32, EndFinally = 37, LoadField = 39, Leave = 45;
+            ConvertToUInt32Checked = 29, BranchIfLess = 30, Pop = 32, EndFinally = 37, LoadField = 39, Add = 41, Leave = 45;
     }
 
     /// <summary>

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using DiagnoseFramework.K2CP;
@@ -49,6 +50,33 @@ namespace DiagnoseFramework.Tests
             Assert.Equal(new byte[] { 0x61, 0x01 }, Kwp2000(adapter).SendRead(new byte[] { 0x21, 0x01 }));
             Assert.Equal(2, adapter.Written.Count);
             Assert.Equal(adapter.Written[0], adapter.Written[1]);
+        }
+
+        /// <summary>
+        /// A pending reply raises the read timeout to 12 s only until the reply it waits for.
+        /// </summary>
+        [Fact]
+        public void PendingReplyRestoresDefaultReadTimeout()
+        {
+            void Check(Func<MicroCAN2, IProtocol> create, byte[] block, byte[] expected)
+            {
+                var adapter = new AdapterDevice(block);
+                var controller = new MicroCAN2(adapter, 1);
+                Assert.Equal(expected, create(controller).SendRead(new List<byte[]> { new byte[] { (byte)(expected[0] - 0x40), expected[1] } })[0]);
+                controller.ReadByte();
+                Assert.Equal(500, adapter.ReadTimeout);
+            }
+
+            Check(controller => new KWP2000(new ProtocolConfig { MessageAddress = 0x10, ToolAddress = 0xF1 }, controller),
+                Join(Kwp(0x7F, 0x21, 0x78), Kwp(0x61, 0x01)), new byte[] { 0x61, 0x01 });
+            Check(controller => new KWP2000Lite(new ProtocolConfig(), controller),
+                new byte[] { 0x03, 0x7F, 0x1A, 0x78, 0x14, 0x02, 0x5A, 0x80, 0xDC }, new byte[] { 0x5A, 0x80 });
+            Check(controller => new KWPFast(new ProtocolConfig { MessageAddress = 0x12, ToolAddress = 0xF1, CurrentKWPFastStatus = KWPFastStatus.InitializedCAN }, controller),
+                Join(Can(0x612, 0xF1, 0x03, 0x7F, 0x21, 0x78), Can(0x612, 0xF1, 0x02, 0x61, 0x01)), new byte[] { 0x61, 0x01 });
+            Check(controller => new TP16CAN(ProtocolTests.TP16Config(), controller),
+                Join(Can(0x300, Join(new byte[] { 0x30 }, Kwp(0x7F, 0x21, 0x78))), Can(0x300, Join(new byte[] { 0x30 }, Kwp(0x61, 0x01)))), new byte[] { 0x61, 0x01 });
+            Check(controller => new Tp20Protocol(new ProtocolConfig(), controller),
+                Join(Can(0x300, 0xB1), Can(0x300, 0x10, 0x00, 0x03, 0x7F, 0x1A, 0x78), Can(0x300, 0x11, 0x00, 0x02, 0x5A, 0x9B)), new byte[] { 0x5A, 0x9B });
         }
 
         [Fact]
@@ -110,6 +138,19 @@ namespace DiagnoseFramework.Tests
             }, adapter.Written);
         }
 
+        [Fact]
+        public void TP16CAN_LongRequestGoesOutWholeAndIsAnswered()
+        {
+            var request = Enumerable.Range(0x3B, 120).Select(value => (byte)value).ToArray();
+            var adapter = new AdapterDevice(Can(0x300, Join(new byte[] { 0x30 }, Kwp(0x7B, 0x01))));
+            var protocol = new TP16CAN(ProtocolTests.TP16Config(), new MicroCAN2(adapter, 1));
+
+            Assert.Equal(new byte[] { 0x7B, 0x01 }, protocol.SendRead(request));
+            var framed = ProtocolUtil.KWP2000FormatMessage(0x01, 0xF1, request);
+            var parts = Enumerable.Range(0, 18).Select(part => Can(0x300, Join(new[] { (byte)((part == 17 ? 0x30 : 0x20) + part % 16) }, framed.Skip(part * 7).Take(7).ToArray())));
+            Assert.Equal(parts, adapter.Written.Take(18));
+        }
+
         private static readonly byte[] ConnectReply = Join(Can(0x300, 0xB1), Can(0x300, 0x10, 0x00, 0x02, 0x50, 0x89));
 
         private static readonly byte[] ChannelSetUp = Can(0x200, 0x01, 0xC0, 0x00, 0x10, 0x01, 0x03, 0x01);
@@ -158,6 +199,25 @@ namespace DiagnoseFramework.Tests
                 Can(0x740, 0xB3),
                 Can(0x740, 0xA3)
             }, adapter.Written.Skip(sentBefore));
+        }
+
+        [Fact]
+        public void Tp20_LongRequestAndReplyCarryBothLengthBytes()
+        {
+            var request = Enumerable.Range(0, 260).Select(value => (byte)(0x3B + value)).ToArray();
+            var reply = Enumerable.Range(0, 260).Select(value => (byte)(0x7B + value)).ToArray();
+            var frames = new List<byte[]> { Can(0x300, 0xB1), Can(0x300, Join(new byte[] { 0x20, 0x01, 0x04 }, reply.Take(5).ToArray())) };
+            for (var part = 0; part < 37; part++)
+            {
+                frames.Add(Can(0x300, Join(new[] { (byte)((part == 36 ? 0x10 : 0x20) + (part + 1) % 16) }, reply.Skip(5 + part * 7).Take(7).ToArray())));
+            }
+            var adapter = new AdapterDevice(Blocks(ProtocolTests.TP20SetUp, ConnectReply, ProtocolTests.ChannelParameters, Join(frames.ToArray()), ProtocolTests.ChannelParameters));
+            var protocol = Tp20(adapter);
+            protocol.Initialize(new List<byte[]> { new byte[] { 0x10, 0x89 } }, out _);
+            var sentBefore = adapter.Written.Count;
+
+            Assert.Equal(reply, protocol.SendRead(request));
+            Assert.Equal(Can(0x740, Join(new byte[] { 0x21, 0x01, 0x04 }, request.Take(5).ToArray())), adapter.Written[sentBefore]);
         }
     }
 }

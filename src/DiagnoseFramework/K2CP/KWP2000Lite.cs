@@ -299,6 +299,7 @@ namespace DiagnoseFramework.K2CP
             bool error = false;
             byte[] data;
             int startTime = ProtocolUtil.timeGetTime() + 400;
+            bool responsePending = false;
             do
             {
                 data = ReadMessageKWP();
@@ -307,16 +308,17 @@ namespace DiagnoseFramework.K2CP
                     // Check Correct Message
                     if (data[0] == _lastSentDataKWP[0] + 0x40)
                     {
-                        return data;
+                        break;
                     }
                     else if (data[0] == 0x7F)
                     {
                         // Code 0x78 adds 15 s to the deadline and raises the port read timeout to
-                        // 12 s, because the ECU may take much longer to answer.
+                        // 12 s until Read returns, because the ECU may take much longer to answer.
                         if (data[2] == 0x78)
                         {
                             // extend the timeout then try to read again
                             startTime += 15000;
+                            responsePending = true;
                             _controller.SetTimeouts(12000, 500);
                         }
                         else if (data[2] == 0x21) //busy repeat request
@@ -350,6 +352,11 @@ namespace DiagnoseFramework.K2CP
                     error = true;
                 }
             } while (!error);
+            // setting back default timeout
+            if (responsePending)
+            {
+                _controller.SetTimeouts(500, 500);
+            }
             return data;
         }
 

@@ -190,17 +190,19 @@ namespace DiagnoseFramework.K2CP {
             bool error = false;
             byte[] data;
             int startTime = ProtocolUtil.timeGetTime() + 400;
+            bool responsePending = false;
             do {
                 data = ReadMessage();
                 if (data.Length != 0) {
                     // Check Correct Message
                     if (data[0] == _lastSentDataKWP[0] + 0x40) {
-                        return data;
+                        break;
                     } else if (data[0] == 0x7F) {
                         if (data[2] == 0x78)
                         {
                             // extend the timeout then try to read again
                             startTime += 15000;
+                            responsePending = true;
                             _controller.SetTimeouts(12000, 500);
                         } else if (data[2] == 0x21) //busy repeat request
                           {
@@ -224,6 +226,10 @@ namespace DiagnoseFramework.K2CP {
                     error = true;
                 }
             } while (!error);
+            // setting back default timeout
+            if (responsePending) {
+                _controller.SetTimeouts(500, 500);
+            }
             return data;
         }
 

@@ -793,6 +793,7 @@ namespace DiagnoseFramework.K2CP
             // This is an 800 ms overall deadline measured on timeGetTime; each pending or busy
             // reply extends it instead of restarting it.
             var time = timeGetTime() + 800;
+            var responsePending = false;
             byte[] message;
             do
             {
@@ -804,7 +805,7 @@ namespace DiagnoseFramework.K2CP
                     // there.
                     if (message[0] == _lastSend[0] + 64)
                     {
-                        return message;
+                        break;
                     }
 
                     // 0x7F is a negative reply, and message[2] holds its reason code. 0x78 means
@@ -818,8 +819,8 @@ namespace DiagnoseFramework.K2CP
                         {
                             case 0x78:
                                 time += 15000;
-                                // The longer read timeout set here stays in force after Read
-                                // returns, until something calls SetTimeouts again.
+                                // The longer read timeout set here lasts until Read returns.
+                                responsePending = true;
                                 _microCAN2.SetTimeouts(12000, 500);
                                 break;
                             case 0x21:
@@ -846,6 +847,11 @@ namespace DiagnoseFramework.K2CP
                     exit = true;
                 }
             } while (!exit);
+            // setting back default timeout
+            if (responsePending)
+            {
+                _microCAN2.SetTimeouts(500, 500);
+            }
             // On timeout or a negative reply, whatever was read last is returned. That can be the
             // 0x7F reply or an empty array, so callers cannot tell success from the return value
             // alone.

@@ -206,11 +206,11 @@ namespace DiagnoseFramework.K2CP
                 data = TP16ReadMessage();
                 if (data.Length != 0)
                 {
-                    // Index 3 of the wrapped frame is taken as the service byte. Its value plus 64
-                    // marks the positive reply.
-                    if (data[0] == (byte)_sendMessage[3] + (byte)64)       // ECU address + 64
+                    // The service byte follows the header of the wrapped frame: index 3 in the short
+                    // form, index 4 in the 0x80 form. Its value plus 64 marks the positive reply.
+                    if (data[0] == (byte)_sendMessage[_sendMessage[0] == 0x80 ? 4 : 3] + (byte)64)       // ECU address + 64
                     {
-                        return data;
+                        break;
                     }
 
                     if (data[0] == (byte)0x7F)
@@ -467,17 +467,15 @@ namespace DiagnoseFramework.K2CP
 
                         var aCanBuffer = new byte[datalen];
 
-                        // The counter wraps after 16 parts, and the next part is stored at index
-                        // 0. This overwrites the first part, so messages longer than 16 parts are
-                        // not sent whole.
+                        // The counter wraps after 16 parts, and the next part's header counts from 0
+                        // again.
                         if (k == 16)
                         {
                             k = 0;
                         }
 
-                        // Only the part whose counter equals the last index gets the 0x3n header.
-                        // All others get 0x2n.
-                        if (k == l - 1)
+                        // Only the last part gets the 0x3n header. All others get 0x2n.
+                        if (i == l - 1)
                         {
                             aCanBuffer[0] = (byte)(0x30 + k);
                         }
@@ -496,12 +494,12 @@ namespace DiagnoseFramework.K2CP
                             j++;
                         }
 
-                        messageSendParts[k] = aCanBuffer;
+                        messageSendParts[i] = aCanBuffer;
                         k++;
                     }
                 }
 
-                for (var i = 0; i < k; i++)
+                for (var i = 0; i < l; i++)
                 {
                     _microCAN2.CANSend(_protocolConfig.SourceCanId, messageSendParts[i], false);
                     // A 5 ms gap between frames paces them for the receiver, since flow control is

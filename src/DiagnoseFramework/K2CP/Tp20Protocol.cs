@@ -197,8 +197,7 @@ namespace DiagnoseFramework.K2CP
                     // every exit so the channel stays open.
                     if (data[0] == _sendMessage[0] + (byte)64)       // ECU address + 64
                     {
-                        KeepAlive(null);
-                        return data;
+                        break;
                     }
 
                     if (data[0] == 0x7F)
@@ -332,8 +331,8 @@ namespace DiagnoseFramework.K2CP
                 {
                     var confirmMessageSend = new byte[] { 0xB0 };
 
-                    // set data length 
-                    var data = new byte[(byte)message[2]];
+                    // set data length: high byte, then low byte
+                    var data = new byte[message[1] << 8 | message[2]];
 
                     var cnt = 0;
                     // The first frame gives up to 5 payload bytes, from index 3 to 7.
@@ -414,9 +413,9 @@ namespace DiagnoseFramework.K2CP
         public void Send(byte[] dataToSend)
         {
             _sendMessage = dataToSend;
-            // Two bytes go in front of the payload: 0 and the length. This means payloads longer
-            // than 255 bytes lose their high length bits.
+            // Two bytes go in front of the payload: the length's high byte, then its low byte.
             var dataToSend1 = new byte[dataToSend.Length + 2];
+            dataToSend1[0] = (byte)(dataToSend.Length >> 8);
             dataToSend1[1] = (byte)dataToSend.Length;
 
             dataToSend.CopyTo(dataToSend1, 2);
