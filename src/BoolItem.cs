@@ -7,7 +7,7 @@ internal sealed class BoolItem : TypedValue
 {
     private bool _flag;
 
-    public bool apj()
+    public bool GetBool()
     {
         return _flag;
     }
@@ -20,7 +20,7 @@ internal sealed class BoolItem : TypedValue
     [System.Runtime.CompilerServices.SpecialName]
     public override object GetValue()
     {
-        return apj();
+        return GetBool();
     }
 
     [System.Runtime.CompilerServices.SpecialName]
@@ -53,13 +53,13 @@ internal sealed class BoolItem : TypedValue
         switch (other.GetKind())
         {
             case ValueKind.BoolItem:
-                SetBool(((BoolItem) other).apj());
+                SetBool(((BoolItem) other).GetBool());
                 break;
             case ValueKind.Bool:
-                SetBool(((BoolValue) other).fp() != 0);
+                SetBool(((BoolValue) other).GetNumber() != 0);
                 break;
             case ValueKind.Byte:
-                SetBool(((ByteValue) other).apg() != 0);
+                SetBool(((ByteValue) other).GetByte() != 0);
                 break;
             case ValueKind.Char:
                 SetBool(((CharValue) other).GetCharacter() != 0);
@@ -68,7 +68,7 @@ internal sealed class BoolItem : TypedValue
                 SetBool(((CharItem) other).GetChar() != 0);
                 break;
             case ValueKind.Int16:
-                SetBool(((Int16Value) other).mz() != 0);
+                SetBool(((Int16Value) other).GetInt16() != 0);
                 break;
             case ValueKind.Int32:
                 SetBool(((Int32Value) other).GetInt32() != 0);
@@ -80,10 +80,10 @@ internal sealed class BoolItem : TypedValue
                 SetBool(((UIntValue) other).GetNumber() != 0);
                 break;
             case ValueKind.Double2:
-                SetBool(((DoubleValue2) other).zl() != 0);
+                SetBool(((SByteValue) other).GetSByte() != 0);
                 break;
             case ValueKind.Single:
-                SetBool(((SingleValue) other).aoy() != 0);
+                SetBool(((SingleValue) other).GetSingle() != 0);
                 break;
             case ValueKind.Double:
                 SetBool(((DoubleValue) other).GetDouble() != 0);

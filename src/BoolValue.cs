@@ -1,14 +1,14 @@
 using System;
 
 /// <summary>
-/// Holds a boolean operand. fp() gives it as a number, 1 or 0; a number converts to true when it is
+/// Holds a boolean operand. GetNumber() gives it as a number, 1 or 0; a number converts to true when it is
 /// not zero.
 /// </summary>
 internal sealed class BoolValue : TypedValue
 {
     private bool _flag;
 
-    public int fp()
+    public int GetNumber()
     {
         return _flag ? 1 : 0;
     }
@@ -54,13 +54,13 @@ internal sealed class BoolValue : TypedValue
         switch (other.GetKind())
         {
             case ValueKind.BoolItem:
-                SetBool(System.Convert.ToByte(((BoolItem) other).apj()) != 0);
+                SetBool(System.Convert.ToByte(((BoolItem) other).GetBool()) != 0);
                 break;
             case ValueKind.Bool:
-                SetBool(((BoolValue) other).fp() != 0);
+                SetBool(((BoolValue) other).GetNumber() != 0);
                 break;
             case ValueKind.Byte:
-                SetBool(((ByteValue) other).apg() != 0);
+                SetBool(((ByteValue) other).GetByte() != 0);
                 break;
             case ValueKind.Char:
                 SetBool(((CharValue) other).GetCharacter() != 0);
@@ -69,7 +69,7 @@ internal sealed class BoolValue : TypedValue
                 SetBool(((CharItem) other).GetChar() != 0);
                 break;
             case ValueKind.Int16:
-                SetBool(((Int16Value) other).mz() != 0);
+                SetBool(((Int16Value) other).GetInt16() != 0);
                 break;
             case ValueKind.Int32:
                 SetBool(((Int32Value) other).GetInt32() != 0);
@@ -81,10 +81,10 @@ internal sealed class BoolValue : TypedValue
                 SetBool(((UIntValue) other).GetNumber() != 0);
                 break;
             case ValueKind.Double2:
-                SetBool(((DoubleValue2) other).zl() != 0);
+                SetBool(((SByteValue) other).GetSByte() != 0);
                 break;
             case ValueKind.Single:
-                SetBool(((SingleValue) other).aoy() != 0);
+                SetBool(((SingleValue) other).GetSingle() != 0);
                 break;
             case ValueKind.Double:
                 SetBool(((DoubleValue) other).GetDouble() != 0);

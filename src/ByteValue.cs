@@ -8,7 +8,7 @@ internal sealed class ByteValue : TypedValue
 {
     private byte _number;
 
-    public byte apg()
+    public byte GetByte()
     {
         return _number;
     }
@@ -21,7 +21,7 @@ internal sealed class ByteValue : TypedValue
     [System.Runtime.CompilerServices.SpecialName]
     public override object GetValue()
     {
-        return apg();
+        return GetByte();
     }
 
     [System.Runtime.CompilerServices.SpecialName]
@@ -87,13 +87,13 @@ internal sealed class ByteValue : TypedValue
         switch (other.GetKind())
         {
             case ValueKind.BoolItem:
-                SetByte((byte) System.Convert.ToByte(((BoolItem) other).apj()));
+                SetByte((byte) System.Convert.ToByte(((BoolItem) other).GetBool()));
                 break;
             case ValueKind.Bool:
-                SetByte((byte) ((BoolValue) other).fp());
+                SetByte((byte) ((BoolValue) other).GetNumber());
                 break;
             case ValueKind.Byte:
-                SetByte(((ByteValue) other).apg());
+                SetByte(((ByteValue) other).GetByte());
                 break;
             case ValueKind.Char:
                 SetByte((byte) ((CharValue) other).GetCharacter());
@@ -102,7 +102,7 @@ internal sealed class ByteValue : TypedValue
                 SetByte((byte) ((CharItem) other).GetChar());
                 break;
             case ValueKind.Int16:
-                SetByte((byte) ((Int16Value) other).mz());
+                SetByte((byte) ((Int16Value) other).GetInt16());
                 break;
             case ValueKind.Int32:
                 SetByte((byte) ((Int32Value) other).GetInt32());
@@ -114,10 +114,10 @@ internal sealed class ByteValue : TypedValue
                 SetByte((byte) ((UIntValue) other).GetNumber());
                 break;
             case ValueKind.Double2:
-                SetByte((byte) ((DoubleValue2) other).zl());
+                SetByte((byte) ((SByteValue) other).GetSByte());
                 break;
             case ValueKind.Single:
-                SetByte((byte) ((SingleValue) other).aoy());
+                SetByte((byte) ((SingleValue) other).GetSingle());
                 break;
             case ValueKind.Double:
                 SetByte((byte) ((DoubleValue) other).GetDouble());

@@ -88,13 +88,13 @@ internal sealed class CharItem : TypedValue
         switch (other.GetKind())
         {
             case ValueKind.BoolItem:
-                SetChar((char) System.Convert.ToByte(((BoolItem) other).apj()));
+                SetChar((char) System.Convert.ToByte(((BoolItem) other).GetBool()));
                 break;
             case ValueKind.Bool:
-                SetChar((char) ((BoolValue) other).fp());
+                SetChar((char) ((BoolValue) other).GetNumber());
                 break;
             case ValueKind.Byte:
-                SetChar((char) ((ByteValue) other).apg());
+                SetChar((char) ((ByteValue) other).GetByte());
                 break;
             case ValueKind.Char:
                 SetChar((char) ((CharValue) other).GetCharacter());
@@ -103,7 +103,7 @@ internal sealed class CharItem : TypedValue
                 SetChar(((CharItem) other).GetChar());
                 break;
             case ValueKind.Int16:
-                SetChar((char) ((Int16Value) other).mz());
+                SetChar((char) ((Int16Value) other).GetInt16());
                 break;
             case ValueKind.Int32:
                 SetChar((char) ((Int32Value) other).GetInt32());
@@ -115,10 +115,10 @@ internal sealed class CharItem : TypedValue
                 SetChar((char) ((UIntValue) other).GetNumber());
                 break;
             case ValueKind.Double2:
-                SetChar((char) ((DoubleValue2) other).zl());
+                SetChar((char) ((SByteValue) other).GetSByte());
                 break;
             case ValueKind.Single:
-                SetChar((char) ((SingleValue) other).aoy());
+                SetChar((char) ((SingleValue) other).GetSingle());
                 break;
             case ValueKind.Double:
                 SetChar((char) ((DoubleValue) other).GetDouble());

@@ -48,7 +48,7 @@ internal sealed class CharValue : TypedValue
         switch (other.GetKind())
         {
             case ValueKind.BoolItem:
-                SetCharacter(System.Convert.ToChar(((BoolItem) other).apj()));
+                SetCharacter(System.Convert.ToChar(((BoolItem) other).GetBool()));
                 break;
             case ValueKind.Int32:
                 SetCharacter((char) ((Int32Value) other).GetInt32());
@@ -57,13 +57,13 @@ internal sealed class CharValue : TypedValue
                 SetCharacter((char) ((Int64Value) other).GetLongValue());
                 break;
             case ValueKind.Int16:
-                SetCharacter((char) ((Int16Value) other).mz());
+                SetCharacter((char) ((Int16Value) other).GetInt16());
                 break;
             case ValueKind.UInt:
                 SetCharacter((char) ((UIntValue) other).GetNumber());
                 break;
             case ValueKind.Single:
-                SetCharacter((char) ((SingleValue) other).aoy());
+                SetCharacter((char) ((SingleValue) other).GetSingle());
                 break;
             case ValueKind.CharItem:
                 SetCharacter((char) ((CharItem) other).GetChar());
@@ -78,10 +78,10 @@ internal sealed class CharValue : TypedValue
                 SetCharacter(System.Convert.ToChar(((ObjectValue) other).GetObject()));
                 break;
             case ValueKind.Double2:
-                SetCharacter((char) ((DoubleValue2) other).zl());
+                SetCharacter((char) ((SByteValue) other).GetSByte());
                 break;
             case ValueKind.Byte:
-                SetCharacter((char) ((ByteValue) other).apg());
+                SetCharacter((char) ((ByteValue) other).GetByte());
                 break;
             case ValueKind.Char:
                 SetCharacter(((CharValue) other).GetCharacter());

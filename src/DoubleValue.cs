@@ -84,13 +84,13 @@ internal sealed class DoubleValue : TypedValue
         switch (other.GetKind())
         {
             case ValueKind.BoolItem:
-                SetDouble((double) System.Convert.ToByte(((BoolItem) other).apj()));
+                SetDouble((double) System.Convert.ToByte(((BoolItem) other).GetBool()));
                 break;
             case ValueKind.Bool:
-                SetDouble((double) ((BoolValue) other).fp());
+                SetDouble((double) ((BoolValue) other).GetNumber());
                 break;
             case ValueKind.Byte:
-                SetDouble((double) ((ByteValue) other).apg());
+                SetDouble((double) ((ByteValue) other).GetByte());
                 break;
             case ValueKind.Char:
                 SetDouble((double) ((CharValue) other).GetCharacter());
@@ -99,7 +99,7 @@ internal sealed class DoubleValue : TypedValue
                 SetDouble((double) ((CharItem) other).GetChar());
                 break;
             case ValueKind.Int16:
-                SetDouble((double) ((Int16Value) other).mz());
+                SetDouble((double) ((Int16Value) other).GetInt16());
                 break;
             case ValueKind.Int32:
                 SetDouble((double) ((Int32Value) other).GetInt32());
@@ -111,10 +111,10 @@ internal sealed class DoubleValue : TypedValue
                 SetDouble((double) ((UIntValue) other).GetNumber());
                 break;
             case ValueKind.Double2:
-                SetDouble((double) ((DoubleValue2) other).zl());
+                SetDouble((double) ((SByteValue) other).GetSByte());
                 break;
             case ValueKind.Single:
-                SetDouble((double) ((SingleValue) other).aoy());
+                SetDouble((double) ((SingleValue) other).GetSingle());
                 break;
             case ValueKind.Double:
                 SetDouble(((DoubleValue) other).GetDouble());

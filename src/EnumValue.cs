@@ -56,13 +56,13 @@ internal sealed class EnumValue : TypedValue
         switch (other.GetKind())
         {
             case ValueKind.BoolItem:
-                SetEnumValue((Enum) Enum.ToObject(enumType, (long) System.Convert.ToByte(((BoolItem) other).apj())));
+                SetEnumValue((Enum) Enum.ToObject(enumType, (long) System.Convert.ToByte(((BoolItem) other).GetBool())));
                 break;
             case ValueKind.Bool:
-                SetEnumValue((Enum) Enum.ToObject(enumType, (long) ((BoolValue) other).fp()));
+                SetEnumValue((Enum) Enum.ToObject(enumType, (long) ((BoolValue) other).GetNumber()));
                 break;
             case ValueKind.Byte:
-                SetEnumValue((Enum) Enum.ToObject(enumType, (long) ((ByteValue) other).apg()));
+                SetEnumValue((Enum) Enum.ToObject(enumType, (long) ((ByteValue) other).GetByte()));
                 break;
             case ValueKind.Char:
                 SetEnumValue((Enum) Enum.ToObject(enumType, (long) ((CharValue) other).GetCharacter()));
@@ -71,7 +71,7 @@ internal sealed class EnumValue : TypedValue
                 SetEnumValue((Enum) Enum.ToObject(enumType, (long) ((CharItem) other).GetChar()));
                 break;
             case ValueKind.Int16:
-                SetEnumValue((Enum) Enum.ToObject(enumType, (long) ((Int16Value) other).mz()));
+                SetEnumValue((Enum) Enum.ToObject(enumType, (long) ((Int16Value) other).GetInt16()));
                 break;
             case ValueKind.Int32:
                 SetEnumValue((Enum) Enum.ToObject(enumType, (long) ((Int32Value) other).GetInt32()));
@@ -83,10 +83,10 @@ internal sealed class EnumValue : TypedValue
                 SetEnumValue((Enum) Enum.ToObject(enumType, (long) ((UIntValue) other).GetNumber()));
                 break;
             case ValueKind.Double2:
-                SetEnumValue((Enum) Enum.ToObject(enumType, (long) ((DoubleValue2) other).zl()));
+                SetEnumValue((Enum) Enum.ToObject(enumType, (long) ((SByteValue) other).GetSByte()));
                 break;
             case ValueKind.Single:
-                SetEnumValue((Enum) Enum.ToObject(enumType, (long) ((SingleValue) other).aoy()));
+                SetEnumValue((Enum) Enum.ToObject(enumType, (long) ((SingleValue) other).GetSingle()));
                 break;
             case ValueKind.Double:
                 SetEnumValue((Enum) Enum.ToObject(enumType, (long) ((DoubleValue) other).GetDouble()));

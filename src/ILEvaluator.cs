@@ -325,7 +325,7 @@ internal sealed partial class ILEvaluator
 		}
 		case ElementKind.SByte:
 		{
-			DoubleValue2 value = new DoubleValue2();
+			SByteValue value = new SByteValue();
 			value.SetValue(reader.ReadSByteValue());
 			return value;
 		}

@@ -8,7 +8,7 @@ internal sealed class Int16Value : TypedValue
 {
     private short _number;
 
-    public short mz()
+    public short GetInt16()
     {
         return _number;
     }
@@ -21,7 +21,7 @@ internal sealed class Int16Value : TypedValue
     [System.Runtime.CompilerServices.SpecialName]
     public override object GetValue()
     {
-        return mz();
+        return GetInt16();
     }
 
     [System.Runtime.CompilerServices.SpecialName]
@@ -83,13 +83,13 @@ internal sealed class Int16Value : TypedValue
         switch (other.GetKind())
         {
             case ValueKind.BoolItem:
-                SetInt16((short) System.Convert.ToByte(((BoolItem) other).apj()));
+                SetInt16((short) System.Convert.ToByte(((BoolItem) other).GetBool()));
                 break;
             case ValueKind.Bool:
-                SetInt16((short) ((BoolValue) other).fp());
+                SetInt16((short) ((BoolValue) other).GetNumber());
                 break;
             case ValueKind.Byte:
-                SetInt16((short) ((ByteValue) other).apg());
+                SetInt16((short) ((ByteValue) other).GetByte());
                 break;
             case ValueKind.Char:
                 SetInt16((short) ((CharValue) other).GetCharacter());
@@ -98,7 +98,7 @@ internal sealed class Int16Value : TypedValue
                 SetInt16((short) ((CharItem) other).GetChar());
                 break;
             case ValueKind.Int16:
-                SetInt16(((Int16Value) other).mz());
+                SetInt16(((Int16Value) other).GetInt16());
                 break;
             case ValueKind.Int32:
                 SetInt16((short) ((Int32Value) other).GetInt32());
@@ -110,10 +110,10 @@ internal sealed class Int16Value : TypedValue
                 SetInt16((short) ((UIntValue) other).GetNumber());
                 break;
             case ValueKind.Double2:
-                SetInt16((short) ((DoubleValue2) other).zl());
+                SetInt16((short) ((SByteValue) other).GetSByte());
                 break;
             case ValueKind.Single:
-                SetInt16((short) ((SingleValue) other).aoy());
+                SetInt16((short) ((SingleValue) other).GetSingle());
                 break;
             case ValueKind.Double:
                 SetInt16((short) ((DoubleValue) other).GetDouble());

@@ -84,13 +84,13 @@ internal sealed class Int32Value : TypedValue
         switch (other.GetKind())
         {
             case ValueKind.BoolItem:
-                SetInt32((int) System.Convert.ToByte(((BoolItem) other).apj()));
+                SetInt32((int) System.Convert.ToByte(((BoolItem) other).GetBool()));
                 break;
             case ValueKind.Bool:
-                SetInt32((int) ((BoolValue) other).fp());
+                SetInt32((int) ((BoolValue) other).GetNumber());
                 break;
             case ValueKind.Byte:
-                SetInt32((int) ((ByteValue) other).apg());
+                SetInt32((int) ((ByteValue) other).GetByte());
                 break;
             case ValueKind.Char:
                 SetInt32((int) ((CharValue) other).GetCharacter());
@@ -99,7 +99,7 @@ internal sealed class Int32Value : TypedValue
                 SetInt32((int) ((CharItem) other).GetChar());
                 break;
             case ValueKind.Int16:
-                SetInt32((int) ((Int16Value) other).mz());
+                SetInt32((int) ((Int16Value) other).GetInt16());
                 break;
             case ValueKind.Int32:
                 SetInt32(((Int32Value) other).GetInt32());
@@ -111,10 +111,10 @@ internal sealed class Int32Value : TypedValue
                 SetInt32((int) ((UIntValue) other).GetNumber());
                 break;
             case ValueKind.Double2:
-                SetInt32((int) ((DoubleValue2) other).zl());
+                SetInt32((int) ((SByteValue) other).GetSByte());
                 break;
             case ValueKind.Single:
-                SetInt32((int) ((SingleValue) other).aoy());
+                SetInt32((int) ((SingleValue) other).GetSingle());
                 break;
             case ValueKind.Double:
                 SetInt32((int) ((DoubleValue) other).GetDouble());

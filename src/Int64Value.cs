@@ -90,13 +90,13 @@ internal sealed class Int64Value : TypedValue
         switch (other.GetKind())
         {
             case ValueKind.BoolItem:
-                SetLongValue((long) System.Convert.ToByte(((BoolItem) other).apj()));
+                SetLongValue((long) System.Convert.ToByte(((BoolItem) other).GetBool()));
                 break;
             case ValueKind.Bool:
-                SetLongValue((long) ((BoolValue) other).fp());
+                SetLongValue((long) ((BoolValue) other).GetNumber());
                 break;
             case ValueKind.Byte:
-                SetLongValue((long) ((ByteValue) other).apg());
+                SetLongValue((long) ((ByteValue) other).GetByte());
                 break;
             case ValueKind.Char:
                 SetLongValue((long) ((CharValue) other).GetCharacter());
@@ -105,7 +105,7 @@ internal sealed class Int64Value : TypedValue
                 SetLongValue((long) ((CharItem) other).GetChar());
                 break;
             case ValueKind.Int16:
-                SetLongValue((long) ((Int16Value) other).mz());
+                SetLongValue((long) ((Int16Value) other).GetInt16());
                 break;
             case ValueKind.Int32:
                 SetLongValue((long) ((Int32Value) other).GetInt32());
@@ -117,10 +117,10 @@ internal sealed class Int64Value : TypedValue
                 SetLongValue((long) ((UIntValue) other).GetNumber());
                 break;
             case ValueKind.Double2:
-                SetLongValue((long) ((DoubleValue2) other).zl());
+                SetLongValue((long) ((SByteValue) other).GetSByte());
                 break;
             case ValueKind.Single:
-                SetLongValue((long) ((SingleValue) other).aoy());
+                SetLongValue((long) ((SingleValue) other).GetSingle());
                 break;
             case ValueKind.Double:
                 SetLongValue((long) ((DoubleValue) other).GetDouble());

@@ -54,13 +54,13 @@ internal sealed class IntPtrValue : TypedValue
         switch (other.GetKind())
         {
             case ValueKind.BoolItem:
-                SetPointer(new IntPtr((long) System.Convert.ToByte(((BoolItem) other).apj())));
+                SetPointer(new IntPtr((long) System.Convert.ToByte(((BoolItem) other).GetBool())));
                 break;
             case ValueKind.Bool:
-                SetPointer(new IntPtr((long) ((BoolValue) other).fp()));
+                SetPointer(new IntPtr((long) ((BoolValue) other).GetNumber()));
                 break;
             case ValueKind.Byte:
-                SetPointer(new IntPtr((long) ((ByteValue) other).apg()));
+                SetPointer(new IntPtr((long) ((ByteValue) other).GetByte()));
                 break;
             case ValueKind.Char:
                 SetPointer(new IntPtr((long) ((CharValue) other).GetCharacter()));
@@ -69,7 +69,7 @@ internal sealed class IntPtrValue : TypedValue
                 SetPointer(new IntPtr((long) ((CharItem) other).GetChar()));
                 break;
             case ValueKind.Int16:
-                SetPointer(new IntPtr((long) ((Int16Value) other).mz()));
+                SetPointer(new IntPtr((long) ((Int16Value) other).GetInt16()));
                 break;
             case ValueKind.Int32:
                 SetPointer(new IntPtr((long) ((Int32Value) other).GetInt32()));
@@ -81,10 +81,10 @@ internal sealed class IntPtrValue : TypedValue
                 SetPointer(new IntPtr((long) ((UIntValue) other).GetNumber()));
                 break;
             case ValueKind.Double2:
-                SetPointer(new IntPtr((long) ((DoubleValue2) other).zl()));
+                SetPointer(new IntPtr((long) ((SByteValue) other).GetSByte()));
                 break;
             case ValueKind.Single:
-                SetPointer(new IntPtr((long) ((SingleValue) other).aoy()));
+                SetPointer(new IntPtr((long) ((SingleValue) other).GetSingle()));
                 break;
             case ValueKind.Double:
                 SetPointer(new IntPtr((long) ((DoubleValue) other).GetDouble()));

@@ -54,7 +54,7 @@ internal sealed class NativeUIntValue : TypedValue
                 SetMagnitude(((NativeUIntValue) other).GetMagnitude());
                 break;
             case ValueKind.Byte:
-                SetMagnitude((UIntPtr) (uint) ((ByteValue) other).apg());
+                SetMagnitude((UIntPtr) (uint) ((ByteValue) other).GetByte());
                 break;
             case ValueKind.Int32:
                 // A negative Int32 widens to a huge ulong, for example -1 becomes
@@ -73,13 +73,13 @@ internal sealed class NativeUIntValue : TypedValue
             case ValueKind.Single:
                 // The float is converted to an unsigned integer before the UIntPtr is built.
                 // Fractions are truncated.
-                SetMagnitude((UIntPtr) ((SingleValue) other).aoy());
+                SetMagnitude((UIntPtr) ((SingleValue) other).GetSingle());
                 break;
             case ValueKind.Object:
                 SetMagnitude((UIntPtr) ((ObjectValue) other).GetObject());
                 break;
             case ValueKind.Bool:
-                SetMagnitude((UIntPtr) (ulong) ((BoolValue) other).fp());
+                SetMagnitude((UIntPtr) (ulong) ((BoolValue) other).GetNumber());
                 break;
             case ValueKind.Double:
                 SetMagnitude((UIntPtr) (ulong) ((DoubleValue) other).GetDouble());

@@ -9,7 +9,7 @@ internal sealed class SingleValue : TypedValue
 {
     private float _number;
 
-    public float aoy()
+    public float GetSingle()
     {
         return _number;
     }
@@ -22,7 +22,7 @@ internal sealed class SingleValue : TypedValue
     [System.Runtime.CompilerServices.SpecialName]
     public override object GetValue()
     {
-        return aoy();
+        return GetSingle();
     }
 
     [System.Runtime.CompilerServices.SpecialName]
@@ -84,13 +84,13 @@ internal sealed class SingleValue : TypedValue
         switch (other.GetKind())
         {
             case ValueKind.BoolItem:
-                SetSingle((float) System.Convert.ToByte(((BoolItem) other).apj()));
+                SetSingle((float) System.Convert.ToByte(((BoolItem) other).GetBool()));
                 break;
             case ValueKind.Bool:
-                SetSingle((float) ((BoolValue) other).fp());
+                SetSingle((float) ((BoolValue) other).GetNumber());
                 break;
             case ValueKind.Byte:
-                SetSingle((float) ((ByteValue) other).apg());
+                SetSingle((float) ((ByteValue) other).GetByte());
                 break;
             case ValueKind.Char:
                 SetSingle((float) ((CharValue) other).GetCharacter());
@@ -99,7 +99,7 @@ internal sealed class SingleValue : TypedValue
                 SetSingle((float) ((CharItem) other).GetChar());
                 break;
             case ValueKind.Int16:
-                SetSingle((float) ((Int16Value) other).mz());
+                SetSingle((float) ((Int16Value) other).GetInt16());
                 break;
             case ValueKind.Int32:
                 SetSingle((float) ((Int32Value) other).GetInt32());
@@ -111,10 +111,10 @@ internal sealed class SingleValue : TypedValue
                 SetSingle((float) ((UIntValue) other).GetNumber());
                 break;
             case ValueKind.Double2:
-                SetSingle((float) ((DoubleValue2) other).zl());
+                SetSingle((float) ((SByteValue) other).GetSByte());
                 break;
             case ValueKind.Single:
-                SetSingle(((SingleValue) other).aoy());
+                SetSingle(((SingleValue) other).GetSingle());
                 break;
             case ValueKind.Double:
                 SetSingle((float) ((DoubleValue) other).GetDouble());

@@ -84,19 +84,19 @@ internal sealed class UIntValue : TypedValue
         {
             case ValueKind.BoolItem:
                 // The bool goes through ToByte, so it stores 1 or 0.
-                SetNumber(System.Convert.ToByte(((BoolItem) other).apj()));
+                SetNumber(System.Convert.ToByte(((BoolItem) other).GetBool()));
                 break;
             case ValueKind.Byte:
-                SetNumber(((ByteValue) other).apg());
+                SetNumber(((ByteValue) other).GetByte());
                 break;
             case ValueKind.Int16:
-                SetNumber((uint) ((Int16Value) other).mz());
+                SetNumber((uint) ((Int16Value) other).GetInt16());
                 break;
             case ValueKind.Int32:
                 SetNumber((uint) ((Int32Value) other).GetInt32());
                 break;
             case ValueKind.Double2:
-                SetNumber((uint) ((DoubleValue2) other).zl());
+                SetNumber((uint) ((SByteValue) other).GetSByte());
                 break;
             case ValueKind.CharItem:
                 SetNumber(((CharItem) other).GetChar());
@@ -108,7 +108,7 @@ internal sealed class UIntValue : TypedValue
                 SetNumber((uint) ((Int64Value) other).GetLongValue());
                 break;
             case ValueKind.Single:
-                SetNumber((uint) ((SingleValue) other).aoy());
+                SetNumber((uint) ((SingleValue) other).GetSingle());
                 break;
             case ValueKind.Enum:
                 SetNumber(System.Convert.ToUInt32(((EnumValue) other).GetEnumValue()));
@@ -125,7 +125,7 @@ internal sealed class UIntValue : TypedValue
                 SetNumber((uint) (System.UIntPtr) ((NativeUIntValue) other).GetMagnitude());
                 break;
             case ValueKind.Bool:
-                SetNumber((uint) ((BoolValue) other).fp());
+                SetNumber((uint) ((BoolValue) other).GetNumber());
                 break;
             case ValueKind.Double:
                 SetNumber((uint) ((DoubleValue) other).GetDouble());

@@ -60,7 +60,7 @@ internal static class ValueFactory
             case TypeCode.Boolean:
                 return new BoolItem();
             case TypeCode.SByte:
-                return new DoubleValue2();
+                return new SByteValue();
             case TypeCode.Byte:
                 return new ByteValue();
             case TypeCode.Int16:

@@ -4,11 +4,11 @@ using System;
 /// Holds an 8-bit signed number. Numeric conversions are unchecked casts, so wide values keep their
 /// low bits; Enum and Object values go through Convert, which throws on out-of-range values.
 /// </summary>
-internal sealed class DoubleValue2 : TypedValue
+internal sealed class SByteValue : TypedValue
 {
     private sbyte _number;
 
-    public sbyte zl()
+    public sbyte GetSByte()
     {
         return _number;
     }
@@ -21,7 +21,7 @@ internal sealed class DoubleValue2 : TypedValue
     [System.Runtime.CompilerServices.SpecialName]
     public override object GetValue()
     {
-        return zl();
+        return GetSByte();
     }
 
     [System.Runtime.CompilerServices.SpecialName]
@@ -71,7 +71,7 @@ internal sealed class DoubleValue2 : TypedValue
 
     public override TypedValue Clone()
     {
-        var cloneParameter = new DoubleValue2();
+        var cloneParameter = new SByteValue();
         cloneParameter.SetSByte(_number);
         cloneParameter.SetValueType(GetValueType());
         return cloneParameter;
@@ -87,13 +87,13 @@ internal sealed class DoubleValue2 : TypedValue
         switch (other.GetKind())
         {
             case ValueKind.BoolItem:
-                SetSByte((sbyte) System.Convert.ToByte(((BoolItem) other).apj()));
+                SetSByte((sbyte) System.Convert.ToByte(((BoolItem) other).GetBool()));
                 break;
             case ValueKind.Bool:
-                SetSByte((sbyte) ((BoolValue) other).fp());
+                SetSByte((sbyte) ((BoolValue) other).GetNumber());
                 break;
             case ValueKind.Byte:
-                SetSByte((sbyte) ((ByteValue) other).apg());
+                SetSByte((sbyte) ((ByteValue) other).GetByte());
                 break;
             case ValueKind.Char:
                 SetSByte((sbyte) ((CharValue) other).GetCharacter());
@@ -102,7 +102,7 @@ internal sealed class DoubleValue2 : TypedValue
                 SetSByte((sbyte) ((CharItem) other).GetChar());
                 break;
             case ValueKind.Int16:
-                SetSByte((sbyte) ((Int16Value) other).mz());
+                SetSByte((sbyte) ((Int16Value) other).GetInt16());
                 break;
             case ValueKind.Int32:
                 SetSByte((sbyte) ((Int32Value) other).GetInt32());
@@ -114,10 +114,10 @@ internal sealed class DoubleValue2 : TypedValue
                 SetSByte((sbyte) ((UIntValue) other).GetNumber());
                 break;
             case ValueKind.Double2:
-                SetSByte(((DoubleValue2) other).zl());
+                SetSByte(((SByteValue) other).GetSByte());
                 break;
             case ValueKind.Single:
-                SetSByte((sbyte) ((SingleValue) other).aoy());
+                SetSByte((sbyte) ((SingleValue) other).GetSingle());
                 break;
             case ValueKind.Double:
                 SetSByte((sbyte) ((DoubleValue) other).GetDouble());
