@@ -87,7 +87,7 @@ internal sealed class ByteValue : TypedValue
         switch (other.GetKind())
         {
             case ValueKind.BoolItem:
-                SetByte((byte) System.Convert.ToByte(((BoolItem) other).GetBool()));
+                SetByte(System.Convert.ToByte(((BoolItem) other).GetBool()));
                 break;
             case ValueKind.Bool:
                 SetByte((byte) ((BoolValue) other).GetNumber());

@@ -97,7 +97,7 @@ internal sealed class CharItem : TypedValue
                 SetChar((char) ((ByteValue) other).GetByte());
                 break;
             case ValueKind.Char:
-                SetChar((char) ((CharValue) other).GetCharacter());
+                SetChar(((CharValue) other).GetCharacter());
                 break;
             case ValueKind.CharItem:
                 SetChar(((CharItem) other).GetChar());

@@ -66,13 +66,13 @@ internal sealed class CharValue : TypedValue
                 SetCharacter((char) ((SingleValue) other).GetSingle());
                 break;
             case ValueKind.CharItem:
-                SetCharacter((char) ((CharItem) other).GetChar());
+                SetCharacter(((CharItem) other).GetChar());
                 break;
             case ValueKind.IntPtr:
-                SetCharacter((char) (System.IntPtr) ((IntPtrValue) other).GetPointerValue());
+                SetCharacter((char) ((IntPtrValue) other).GetPointerValue());
                 break;
             case ValueKind.NativeUInt:
-                SetCharacter((char) (System.UIntPtr) ((NativeUIntValue) other).GetMagnitude());
+                SetCharacter((char) ((NativeUIntValue) other).GetMagnitude());
                 break;
             case ValueKind.Object:
                 SetCharacter(System.Convert.ToChar(((ObjectValue) other).GetObject()));

@@ -77,7 +77,7 @@ internal sealed class EnumValue : TypedValue
                 SetEnumValue((Enum) Enum.ToObject(enumType, (long) ((Int32Value) other).GetInt32()));
                 break;
             case ValueKind.Int64:
-                SetEnumValue((Enum) Enum.ToObject(enumType, (long) ((Int64Value) other).GetLongValue()));
+                SetEnumValue((Enum) Enum.ToObject(enumType, ((Int64Value) other).GetLongValue()));
                 break;
             case ValueKind.UInt:
                 SetEnumValue((Enum) Enum.ToObject(enumType, (long) ((UIntValue) other).GetNumber()));

@@ -290,15 +290,15 @@ internal sealed partial class ILEvaluator
                 break;
 
             case ValueKind.NativeInt:
-                laddr = ((IntPtr)((IntPtrValue)addr).GetPointerValue()).ToInt64();
+                laddr = ((IntPtrValue)addr).GetPointerValue().ToInt64();
                 break;
 
             case ValueKind.NativeUInt:
-                laddr = (long)((UIntPtr)((NativeUIntValue)addr).GetMagnitude()).ToUInt64();
+                laddr = (long)((NativeUIntValue)addr).GetMagnitude().ToUInt64();
                 break;
 
             case ValueKind.Enum:
-                laddr = Convert.ToInt64((object)((EnumValue)addr).GetEnumValue());
+                laddr = Convert.ToInt64(((EnumValue)addr).GetEnumValue());
                 break;
 
             default:
@@ -319,6 +319,6 @@ internal sealed partial class ILEvaluator
         TypedValue value = PopValue();
         // The popped value is copied into the existing slot object, so the slot keeps its own
         // instance.
-        slots[(int)index.GetChar()].CopyFrom(value);
+        slots[index.GetChar()].CopyFrom(value);
     }
 }

@@ -191,7 +191,7 @@ internal sealed partial class ILEvaluator
 	private TypedRecord[] ReadRecords(BinaryReader reader)
 	{
 		// The count is a signed 16-bit prefix. A negative count makes the array allocation throw.
-		TypedRecord[] records = new TypedRecord[(int)reader.ReadInt16()];
+		TypedRecord[] records = new TypedRecord[reader.ReadInt16()];
 		for (int i = 0; i < records.Length; i++)
 		{
 			records[i] = ReadRecord(reader);
@@ -387,7 +387,7 @@ internal sealed partial class ILEvaluator
 
 	private ValueTag[] ReadTags(BinaryReader reader)
 	{
-		ValueTag[] tags = new ValueTag[(int)reader.ReadInt16()];
+		ValueTag[] tags = new ValueTag[reader.ReadInt16()];
 		for (int i = 0; i < tags.Length; i++)
 		{
 			tags[i] = ReadTag(reader);
@@ -712,8 +712,7 @@ internal sealed partial class ILEvaluator
 			{
 				LocalValue local = (LocalValue)slots[i];
 				Type parameterType = ResolveType(tag.GetTypeToken());
-				object value = ValueFactory.CreateValue(null, parameterType.GetElementType()).CopyFrom(local.GetReferencedValue()).GetValue();
-				arguments[i] = value;
+				arguments[i] = ValueFactory.CreateValue(null, parameterType.GetElementType()).CopyFrom(local.GetReferencedValue()).GetValue();
 			}
 		}
 		Type returnType = ResolveType(header.GetLimit());
@@ -865,10 +864,9 @@ internal sealed partial class ILEvaluator
 			}
 			if (shift.GetKind() == ValueKind.Enum)
 			{
-				TypedValue source = value;
 				Int32Value amount = new Int32Value();
 				amount.SetInt32(Convert.ToInt32(shift.GetValue()));
-				return ShiftLeft(source, amount);
+				return ShiftLeft(value, amount);
 			}
 		}
 		if (value.GetKind() == ValueKind.Int64)
@@ -884,10 +882,9 @@ internal sealed partial class ILEvaluator
 			}
 			if (shift.GetKind() == ValueKind.Enum)
 			{
-				TypedValue source = value;
 				Int32Value amount = new Int32Value();
 				amount.SetInt32(Convert.ToInt32(shift.GetValue()));
-				return ShiftLeft(source, amount);
+				return ShiftLeft(value, amount);
 			}
 		}
 		if (value.GetKind() == ValueKind.Enum)
@@ -1307,7 +1304,7 @@ internal sealed partial class ILEvaluator
 		ReadTerminator(source);
 		header.SetRecords(ReadRecords(source));
 		ReadTerminator(source);
-		methodTable = new TimingSettings[(int)source.ReadInt16()];
+		methodTable = new TimingSettings[source.ReadInt16()];
 		for (int i = 0; i < methodTable.Length; i++)
 		{
 			TimingSettings clause = new TimingSettings();
@@ -1393,7 +1390,7 @@ internal sealed partial class ILEvaluator
 
 	private EntryRecord[] ReadEntries(BinaryReader reader)
 	{
-		EntryRecord[] entries = new EntryRecord[(int)reader.ReadInt16()];
+		EntryRecord[] entries = new EntryRecord[reader.ReadInt16()];
 		for (int i = 0; i < entries.Length; i++)
 		{
 			entries[i] = ReadEntry(reader);

@@ -126,7 +126,7 @@ internal sealed class Int64Value : TypedValue
                 SetLongValue((long) ((DoubleValue) other).GetDouble());
                 break;
             case ValueKind.IntPtr:
-                SetLongValue((long) (long) ((IntPtrValue) other).GetPointerValue());
+                SetLongValue((long) ((IntPtrValue) other).GetPointerValue());
                 break;
             case ValueKind.NativeUInt:
                 SetLongValue((long) (ulong) ((NativeUIntValue) other).GetMagnitude());

@@ -75,7 +75,7 @@ internal sealed class IntPtrValue : TypedValue
                 SetPointer(new IntPtr((long) ((Int32Value) other).GetInt32()));
                 break;
             case ValueKind.Int64:
-                SetPointer(new IntPtr((long) ((Int64Value) other).GetLongValue()));
+                SetPointer(new IntPtr(((Int64Value) other).GetLongValue()));
                 break;
             case ValueKind.UInt:
                 SetPointer(new IntPtr((long) ((UIntValue) other).GetNumber()));

@@ -119,10 +119,10 @@ internal sealed class UIntValue : TypedValue
             case ValueKind.IntPtr:
                 // The IntPtr is narrowed to int first, which throws OverflowException on a 64-bit
                 // process when the value exceeds the Int32 range.
-                SetNumber((uint) (int) (System.IntPtr) ((IntPtrValue) other).GetPointerValue());
+                SetNumber((uint) (int) ((IntPtrValue) other).GetPointerValue());
                 break;
             case ValueKind.NativeUInt:
-                SetNumber((uint) (System.UIntPtr) ((NativeUIntValue) other).GetMagnitude());
+                SetNumber((uint) ((NativeUIntValue) other).GetMagnitude());
                 break;
             case ValueKind.Bool:
                 SetNumber((uint) ((BoolValue) other).GetNumber());
