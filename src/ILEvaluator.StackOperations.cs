@@ -222,9 +222,9 @@ internal sealed partial class ILEvaluator
         SwapTopTwo();
     }
 
-    private void Leave(TypedValue a)
+    private void ExecuteEndFinally(TypedValue a)
     {
-        CheckForNull(true);
+        EndFinally(true);
     }
 
     /// <summary>

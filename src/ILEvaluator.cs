@@ -240,26 +240,26 @@ internal sealed partial class ILEvaluator
 	{
 		if (pendingHandles.Count == 0)
 		{
-			if (isBusy)
+			if (uncaught)
 			{
 				counter = clock.GetStream().GetPosition();
-				ThrowException(context);
+				ThrowException(currentException);
 			}
 		}
 		else
 		{
 			PendingHandle handle = pendingHandles.Pop();
-			if (handle.GetSlotValue() == null)
+			if (handle.GetException() == null)
 			{
 				ValueStack.Clear();
 			}
 			else
 			{
 				ObjectValue value = new ObjectValue();
-				value.SetValue(handle.GetSlotValue());
+				value.SetValue(handle.GetException());
 				PushValue(value);
 			}
-			SetPendingTarget(handle.GetIndex());
+			SetPendingTarget(handle.GetTarget());
 		}
 	}
 
@@ -443,35 +443,35 @@ internal sealed partial class ILEvaluator
 	private void Unwind(object exception, uint target)
 	{
 		bool hasException = exception != null;
-		context = exception;
+		currentException = exception;
 		if (hasException)
 		{
 			pendingHandles.Clear();
 		}
-		isBusy = hasException;
+		uncaught = hasException;
 		if (!hasException)
 		{
 			PendingHandle handle = new PendingHandle();
-			handle.SetIndex(target);
+			handle.SetTarget(target);
 			pendingHandles.Push(handle);
 		}
 		// Only regions covering the current position take part. Their handles are pushed in table
 		// order and therefore run in reverse.
-		foreach (TimingSettings entry in methodTable)
+		foreach (TimingSettings entry in clauses)
 		{
-			if (!IsInRange(counter, entry.GetMinDelay(), entry.GetMaxDelay()))
+			if (!IsInRange(counter, entry.GetTryStart(), entry.GetTryEnd()))
 			{
 				continue;
 			}
-			switch (entry.GetSource())
+			switch (entry.GetKind())
 			{
 			case Endpoint.Finally:
 				// On a normal leave, a finally runs only when the target lies outside its
 				// protected range.
-				if (hasException || !IsInRange(target, entry.GetMinDelay(), entry.GetMaxDelay()))
+				if (hasException || !IsInRange(target, entry.GetTryStart(), entry.GetTryEnd()))
 				{
 					PendingHandle handle = new PendingHandle();
-					handle.SetIndex(entry.GetGuardTime());
+					handle.SetTarget(entry.GetHandlerStart());
 					pendingHandles.Push(handle);
 				}
 				break;
@@ -479,7 +479,7 @@ internal sealed partial class ILEvaluator
 				if (hasException)
 				{
 					PendingHandle handle = new PendingHandle();
-					handle.SetIndex(entry.GetGuardTime());
+					handle.SetTarget(entry.GetHandlerStart());
 					pendingHandles.Push(handle);
 				}
 				break;
@@ -487,8 +487,8 @@ internal sealed partial class ILEvaluator
 				if (hasException)
 				{
 					PendingHandle handle = new PendingHandle();
-					handle.SetIndex(entry.GetHoldTime());
-					handle.SetSlotValue(exception);
+					handle.SetTarget(entry.GetFilterStart());
+					handle.SetException(exception);
 					pendingHandles.Push(handle);
 				}
 				break;
@@ -496,16 +496,16 @@ internal sealed partial class ILEvaluator
 				if (hasException)
 				{
 					Type exceptionType = exception.GetType();
-					Type caughtType = ResolveType(entry.GetCount());
+					Type caughtType = ResolveType(entry.GetCatchTypeToken());
 					if (exceptionType == caughtType || exceptionType.IsSubclassOf(caughtType))
 					{
 						PendingHandle handle = new PendingHandle();
-						handle.SetIndex(entry.GetGuardTime());
-						handle.SetSlotValue(exception);
+						handle.SetTarget(entry.GetHandlerStart());
+						handle.SetException(exception);
 						pendingHandles.Push(handle);
 						// A matching catch ends the exception state, so ContinueUnwinding does not
 						// rethrow after the handlers.
-						isBusy = false;
+						uncaught = false;
 					}
 				}
 				break;
@@ -554,7 +554,7 @@ internal sealed partial class ILEvaluator
 			// The invocation wrapper is removed so that handler matching in Unwind sees the real
 			// exception type.
 			Exception inner = ex.InnerException ?? ex;
-			SerializeException(inner);
+			TraceException(inner);
 			throw inner;
 		}
 		foreach (KeyValuePair<int, TypedValue> reference in references)
@@ -1059,7 +1059,7 @@ internal sealed partial class ILEvaluator
 	/// <summary>
 	/// True while an exception is being unwound and no catch has taken it.
 	/// </summary>
-	private bool isBusy;
+	private bool uncaught;
 
 	/// <summary>
 	/// The position of the instruction about to run, compared against the protected ranges.
@@ -1069,7 +1069,7 @@ internal sealed partial class ILEvaluator
 	/// <summary>
 	/// The exception being unwound.
 	/// </summary>
-	private object context;
+	private object currentException;
 
 	private uint? pendingToken;
 
@@ -1089,7 +1089,7 @@ internal sealed partial class ILEvaluator
 
 	private Type[] typeArgs;
 
-	private TimingSettings[] methodTable;
+	private TimingSettings[] clauses;
 
 	/// <summary>
 	/// The source the method and its entries are read from.
@@ -1153,7 +1153,7 @@ internal sealed partial class ILEvaluator
 		Register(34, ElementKind.Type, LoadType);
 		Register(35, ElementKind.None, StoreArrayElement2);
 		Register(36, ElementKind.None, Finish);
-		Register(37, ElementKind.None, Leave);
+		Register(37, ElementKind.None, ExecuteEndFinally);
 		Register(38, ElementKind.Char, StoreSlot);
 		Register(39, ElementKind.Field, ExecuteLoadField);
 		Register(40, ElementKind.None, ExecuteConvertToByte);
@@ -1225,9 +1225,9 @@ internal sealed partial class ILEvaluator
 	/// Ends a finally or fault block: the next pending handler or leave target runs, and with none
 	/// left an uncaught exception goes on to the caller, when rethrow is set.
 	/// </summary>
-	private void CheckForNull(bool rethrow)
+	private void EndFinally(bool rethrow)
 	{
-		isBusy &= rethrow;
+		uncaught &= rethrow;
 		ContinueUnwinding();
 	}
 
@@ -1304,17 +1304,17 @@ internal sealed partial class ILEvaluator
 		ReadTerminator(source);
 		header.SetRecords(ReadRecords(source));
 		ReadTerminator(source);
-		methodTable = new TimingSettings[source.ReadInt16()];
-		for (int i = 0; i < methodTable.Length; i++)
+		clauses = new TimingSettings[source.ReadInt16()];
+		for (int i = 0; i < clauses.Length; i++)
 		{
 			TimingSettings clause = new TimingSettings();
-			clause.SetSource((Endpoint)source.ReadByte());
-			clause.SetMinDelay(source.ReadUInt32());
-			clause.SetMaxDelay(source.ReadUInt32());
-			clause.SetGuardTime(source.ReadUInt32());
-			clause.SetHoldTime(source.ReadUInt32());
-			clause.SetCount(source.ReadInt32());
-			methodTable[i] = clause;
+			clause.SetKind((Endpoint)source.ReadByte());
+			clause.SetTryStart(source.ReadUInt32());
+			clause.SetTryEnd(source.ReadUInt32());
+			clause.SetHandlerStart(source.ReadUInt32());
+			clause.SetFilterStart(source.ReadUInt32());
+			clause.SetCatchTypeToken(source.ReadInt32());
+			clauses[i] = clause;
 		}
 		ReadTerminator(source);
 		Payload = source.ReadBytes(source.ReadInt32());
@@ -1564,7 +1564,7 @@ internal sealed partial class ILEvaluator
 		ExceptionDispatchInfo.Capture((Exception)exception).Throw();
 	}
 
-	private void SerializeException(Exception exception)
+	private void TraceException(Exception exception)
 	{
 		Trace(Convert.ToString(exception));
 	}

@@ -4,27 +4,27 @@
 /// </summary>
 internal sealed class PendingHandle
 {
-    private uint _index;
+    private uint _target;
 
-    private object _slotValue;
+    private object _exception;
 
-    public uint GetIndex()
+    public uint GetTarget()
     {
-        return _index;
+        return _target;
     }
 
-    public void SetIndex(uint value)
+    public void SetTarget(uint value)
     {
-        _index = value;
+        _target = value;
     }
 
-    public object GetSlotValue()
+    public object GetException()
     {
-        return _slotValue;
+        return _exception;
     }
 
-    public void SetSlotValue(object value)
+    public void SetException(object value)
     {
-        _slotValue = value;
+        _exception = value;
     }
 }

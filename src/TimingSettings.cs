@@ -1,71 +1,72 @@
 /// <summary>
-/// Plain holder for timing parameters. No setter checks ranges or that the minimum delay does not
-/// exceed the maximum.
+/// An exception clause of an encoded method: its kind, its protected range, where its handler and
+/// filter start, and the type a catch takes. No setter checks ranges or that the try start does not
+/// exceed the end.
 /// </summary>
 internal sealed class TimingSettings
 {
-    private Endpoint _source;
+    private Endpoint _kind;
 
-    private int _count;
+    private int _catchTypeToken;
 
-    private uint _minDelay;
+    private uint _tryStart;
 
-    private uint _maxDelay;
+    private uint _tryEnd;
 
-    private uint _guardTime;
+    private uint _handlerStart;
 
     private uint _wakeDelay;
 
-    private uint _holdTime;
+    private uint _filterStart;
 
-    public Endpoint GetSource()
+    public Endpoint GetKind()
     {
-        return _source;
+        return _kind;
     }
 
-    public void SetSource(Endpoint value)
+    public void SetKind(Endpoint value)
     {
-        _source = value;
+        _kind = value;
     }
 
-    public int GetCount()
+    public int GetCatchTypeToken()
     {
-        return _count;
+        return _catchTypeToken;
     }
 
-    public void SetCount(int value)
+    public void SetCatchTypeToken(int value)
     {
-        _count = value;
+        _catchTypeToken = value;
     }
 
-    public uint GetMinDelay()
+    public uint GetTryStart()
     {
-        return _minDelay;
+        return _tryStart;
     }
 
-    public void SetMinDelay(uint value)
+    public void SetTryStart(uint value)
     {
-        _minDelay = value;
+        _tryStart = value;
     }
 
-    public uint GetMaxDelay()
+    public uint GetTryEnd()
     {
-        return _maxDelay;
+        return _tryEnd;
     }
 
-    public void SetMaxDelay(uint value)
+    public void SetTryEnd(uint value)
     {
-        _maxDelay = value;
+        _tryEnd = value;
     }
 
-    public uint GetGuardTime()
+    public uint GetHandlerStart()
     {
-        return _guardTime;
+        return _handlerStart;
     }
 
-    public void SetGuardTime(uint value)
+    public void SetHandlerStart(uint value)
     {
-        _guardTime = value;
+        _handlerStart = value;
     }
 
     public uint GetWakeDelay()
@@ -78,13 +79,13 @@ internal sealed class TimingSettings
         _wakeDelay = value;
     }
 
-    public uint GetHoldTime()
+    public uint GetFilterStart()
     {
-        return _holdTime;
+        return _filterStart;
     }
 
-    public void SetHoldTime(uint value)
+    public void SetFilterStart(uint value)
     {
-        _holdTime = value;
+        _filterStart = value;
     }
 }
