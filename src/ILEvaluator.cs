@@ -119,11 +119,11 @@ internal sealed partial class ILEvaluator
 	/// </summary>
 	private FieldInfo ResolveField(int token)
 	{
-		lock (stringCache)
+		lock (memberCache)
 		{
 			bool cacheEnabled = initialized;
 			object cached;
-			if (cacheEnabled && stringCache.TryGetValue(token, out cached))
+			if (cacheEnabled && memberCache.TryGetValue(token, out cached))
 			{
 				return (FieldInfo)cached;
 			}
@@ -139,7 +139,7 @@ internal sealed partial class ILEvaluator
 			FieldInfo field = declaringType.GetField(reference.GetName(), flags);
 			if (cacheEnabled)
 			{
-				stringCache.Add(token, field);
+				memberCache.Add(token, field);
 			}
 			return field;
 		}
@@ -242,7 +242,7 @@ internal sealed partial class ILEvaluator
 		{
 			if (uncaught)
 			{
-				counter = clock.GetStream().GetPosition();
+				position = codeReader.GetStream().GetPosition();
 				ThrowException(currentException);
 			}
 		}
@@ -459,7 +459,7 @@ internal sealed partial class ILEvaluator
 		// order and therefore run in reverse.
 		foreach (TimingSettings entry in clauses)
 		{
-			if (!IsInRange(counter, entry.GetTryStart(), entry.GetTryEnd()))
+			if (!IsInRange(position, entry.GetTryStart(), entry.GetTryEnd()))
 			{
 				continue;
 			}
@@ -684,17 +684,17 @@ internal sealed partial class ILEvaluator
 		genericArgs = methodArguments;
 		typeArgs = typeArguments;
 		slots = BuildArguments(arguments);
-		globals = CreateLocals();
-		ByteStreamReader stream = new ByteStreamReader(Payload);
+		locals = CreateLocals();
+		ByteStreamReader stream = new ByteStreamReader(code);
 		try
 		{
 			ExecutionEngine reader;
-			clock = reader = new ExecutionEngine(stream);
+			codeReader = reader = new ExecutionEngine(stream);
 			using (reader)
 			{
 				// State is reset before every run, so one instance can execute repeatedly.
 				stopped = false;
-				pendingToken = null;
+				pendingTarget = null;
 				ValueStack.Clear();
 				RunWithRecovery();
 			}
@@ -705,17 +705,17 @@ internal sealed partial class ILEvaluator
 		}
 		// Parameters flagged in the secondary items are by-ref. Their final values are copied back
 		// into the caller's arguments array.
-		for (int i = 0; i < header.GetSecondaryItems().Length; i++)
+		for (int i = 0; i < header.GetParameters().Length; i++)
 		{
-			ValueTag tag = header.GetSecondaryItems()[i];
-			if (tag.GetFlag())
+			ValueTag tag = header.GetParameters()[i];
+			if (tag.IsByRef())
 			{
 				LocalValue local = (LocalValue)slots[i];
 				Type parameterType = ResolveType(tag.GetTypeToken());
 				arguments[i] = ValueFactory.CreateValue(null, parameterType.GetElementType()).CopyFrom(local.GetReferencedValue()).GetValue();
 			}
 		}
-		Type returnType = ResolveType(header.GetLimit());
+		Type returnType = ResolveType(header.GetReturnTypeToken());
 		// The result is null for void methods and also when the stack ends up empty.
 		if (!(returnType != typeof(void)) || 0 >= ValueStack.Count)
 		{
@@ -798,7 +798,7 @@ internal sealed partial class ILEvaluator
 	{
 		ValueTag tag = new ValueTag();
 		tag.SetTypeToken(reader.ReadInt32());
-		tag.SetFlag(reader.ReadBoolean());
+		tag.SetByRef(reader.ReadBoolean());
 		return tag;
 	}
 
@@ -905,16 +905,16 @@ internal sealed partial class ILEvaluator
 
 	private void InvokeHandler()
 	{
-		int token = clock.ReadIntValue();
+		int token = codeReader.ReadIntValue();
 		Handler handler;
 		if (!handlers.TryGetValue(token, out handler))
 		{
 			throw new InvalidOperationException(ResourceStrings.ResolveString(-2051014185));
 		}
-		// The counter is updated only after the handler runs, to the position past the operand.
+		// The position is updated only after the handler runs, to the position past the operand.
 		// Unwind compares that value against the protected ranges.
-		handler.Callback(ReadOperand(clock, handler.Target.GetElementKind()));
-		counter = clock.GetStream().GetPosition();
+		handler.Callback(ReadOperand(codeReader, handler.Target.GetElementKind()));
+		position = codeReader.GetStream().GetPosition();
 	}
 
 	private void ExecuteUnsupportedPrefix(TypedValue operand)
@@ -1064,26 +1064,26 @@ internal sealed partial class ILEvaluator
 	/// <summary>
 	/// The position of the instruction about to run, compared against the protected ranges.
 	/// </summary>
-	private uint counter;
+	private uint position;
 
 	/// <summary>
 	/// The exception being unwound.
 	/// </summary>
 	private object currentException;
 
-	private uint? pendingToken;
+	private uint? pendingTarget;
 
-	private ExecutionEngine clock;
+	private ExecutionEngine codeReader;
 
 	private readonly Module module = typeof(ILEvaluator).Module;
 
 	private MethodHeader header;
 
-	private byte[] Payload;
+	private byte[] code;
 
 	private TypedValue[] slots;
 
-	private TypedValue[] globals;
+	private TypedValue[] locals;
 
 	private Type[] genericArgs;
 
@@ -1099,7 +1099,7 @@ internal sealed partial class ILEvaluator
 	/// <summary>
 	/// Resolved types, fields and methods by the position of their entry.
 	/// </summary>
-	private readonly Dictionary<int, object> stringCache = new Dictionary<int, object>();
+	private readonly Dictionary<int, object> memberCache = new Dictionary<int, object>();
 
 	private readonly Dictionary<int, Handler> handlers = new Dictionary<int, Handler>();
 
@@ -1298,11 +1298,11 @@ internal sealed partial class ILEvaluator
 		source = new BinaryReader(stream);
 		stream.Position = BitConverter.ToInt32(Ascii85Decoder.Decode(name), 0);
 		header = new MethodHeader();
-		header.SetSecondaryItems(ReadTags(source));
+		header.SetParameters(ReadTags(source));
 		ReadTerminator(source);
-		header.SetLimit(source.ReadInt32());
+		header.SetReturnTypeToken(source.ReadInt32());
 		ReadTerminator(source);
-		header.SetRecords(ReadRecords(source));
+		header.SetLocals(ReadRecords(source));
 		ReadTerminator(source);
 		clauses = new TimingSettings[source.ReadInt16()];
 		for (int i = 0; i < clauses.Length; i++)
@@ -1317,7 +1317,7 @@ internal sealed partial class ILEvaluator
 			clauses[i] = clause;
 		}
 		ReadTerminator(source);
-		Payload = source.ReadBytes(source.ReadInt32());
+		code = source.ReadBytes(source.ReadInt32());
 		ReadTerminator(source);
 		initialized = true;
 	}
@@ -1354,8 +1354,8 @@ internal sealed partial class ILEvaluator
 		{
 			ItemGroup group = new ItemGroup();
 			group.SetLabel(reader.ReadString());
-			group.SetStartIndex(reader.ReadInt32());
-			group.SetEndIndex(reader.ReadInt32());
+			group.SetTypeArgumentIndex(reader.ReadInt32());
+			group.SetMethodArgumentIndex(reader.ReadInt32());
 			group.SetItems(ReadEntries(reader));
 			entry.SetData(group);
 			break;
@@ -1404,11 +1404,11 @@ internal sealed partial class ILEvaluator
 	/// </summary>
 	private Type ResolveType(int token)
 	{
-		lock (stringCache)
+		lock (memberCache)
 		{
 			bool cacheEnabled = initialized;
 			object cached;
-			if (cacheEnabled && stringCache.TryGetValue(token, out cached))
+			if (cacheEnabled && memberCache.TryGetValue(token, out cached))
 			{
 				return (Type)cached;
 			}
@@ -1419,13 +1419,13 @@ internal sealed partial class ILEvaluator
 			}
 			ItemGroup group = (ItemGroup)entry.GetData();
 			Type type;
-			if (group.GetStartIndex() >= 0)
+			if (group.GetTypeArgumentIndex() >= 0)
 			{
-				type = typeArgs[group.GetStartIndex()];
+				type = typeArgs[group.GetTypeArgumentIndex()];
 			}
-			else if (group.GetEndIndex() >= 0)
+			else if (group.GetMethodArgumentIndex() >= 0)
 			{
-				type = genericArgs[group.GetEndIndex()];
+				type = genericArgs[group.GetMethodArgumentIndex()];
 			}
 			else
 			{
@@ -1437,7 +1437,7 @@ internal sealed partial class ILEvaluator
 			}
 			if (cacheEnabled)
 			{
-				stringCache.Add(token, type);
+				memberCache.Add(token, type);
 			}
 			return type;
 		}
@@ -1449,11 +1449,11 @@ internal sealed partial class ILEvaluator
 	/// </summary>
 	private MethodBase ResolveMethodBase(int token)
 	{
-		lock (stringCache)
+		lock (memberCache)
 		{
 			bool cacheEnabled = initialized;
 			object cached;
-			if (cacheEnabled && stringCache.TryGetValue(token, out cached))
+			if (cacheEnabled && memberCache.TryGetValue(token, out cached))
 			{
 				return (MethodBase)cached;
 			}
@@ -1478,7 +1478,7 @@ internal sealed partial class ILEvaluator
 			}
 			if (cacheEnabled)
 			{
-				stringCache.Add(token, method);
+				memberCache.Add(token, method);
 			}
 			return method;
 		}
@@ -1490,12 +1490,12 @@ internal sealed partial class ILEvaluator
 	/// </summary>
 	private TypedValue[] BuildArguments(object[] arguments)
 	{
-		ValueTag[] tags = header.GetSecondaryItems();
+		ValueTag[] tags = header.GetParameters();
 		TypedValue[] result = new TypedValue[tags.Length];
 		for (int i = 0; i < tags.Length; i++)
 		{
 			Type type = ResolveType(tags[i].GetTypeToken());
-			if (tags[i].GetFlag())
+			if (tags[i].IsByRef())
 			{
 				LocalValue local = new LocalValue();
 				local.SetReferencedValue(ValueFactory.CreateValue(arguments[i], type.GetElementType()));
@@ -1511,7 +1511,7 @@ internal sealed partial class ILEvaluator
 
 	private TypedValue[] CreateLocals()
 	{
-		TypedRecord[] records = header.GetRecords();
+		TypedRecord[] records = header.GetLocals();
 		TypedValue[] locals = new TypedValue[records.Length];
 		for (int i = 0; i < records.Length; i++)
 		{
@@ -1531,11 +1531,11 @@ internal sealed partial class ILEvaluator
 		{
 			try
 			{
-				if (pendingToken.HasValue)
+				if (pendingTarget.HasValue)
 				{
-					counter = pendingToken.Value;
-					clock.GetStream().SetPosition(counter);
-					pendingToken = null;
+					position = pendingTarget.Value;
+					codeReader.GetStream().SetPosition(position);
+					pendingTarget = null;
 				}
 				InvokeHandler();
 			}
@@ -1548,7 +1548,7 @@ internal sealed partial class ILEvaluator
 
 	private void SetPendingTarget(uint target)
 	{
-		pendingToken = target;
+		pendingTarget = target;
 	}
 
 	/// <summary>

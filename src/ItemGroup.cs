@@ -1,5 +1,6 @@
 /// <summary>
-/// A named group of entries with an optional index range. Both indexes start at -1, meaning unset.
+/// A type by its name, with the entries of its generic arguments as items, or by the index of a
+/// generic argument of the type or of the method. Both indexes start at -1, meaning unset.
 /// Items stay null until SetItems is called.
 /// </summary>
 internal sealed class ItemGroup : ResultFactory
@@ -10,9 +11,9 @@ internal sealed class ItemGroup : ResultFactory
 
     private string _label;
 
-    private int _startIndex = -1;
+    private int _typeArgumentIndex = -1;
 
-    private int _endIndex = -1;
+    private int _methodArgumentIndex = -1;
 
     private bool _enabled;
 
@@ -60,24 +61,24 @@ internal sealed class ItemGroup : ResultFactory
         _items = value;
     }
 
-    public int GetStartIndex()
+    public int GetTypeArgumentIndex()
     {
-        return _startIndex;
+        return _typeArgumentIndex;
     }
 
-    public void SetStartIndex(int value)
+    public void SetTypeArgumentIndex(int value)
     {
-        _startIndex = value;
+        _typeArgumentIndex = value;
     }
 
-    public int GetEndIndex()
+    public int GetMethodArgumentIndex()
     {
-        return _endIndex;
+        return _methodArgumentIndex;
     }
 
-    public void SetEndIndex(int value)
+    public void SetMethodArgumentIndex(int value)
     {
-        _endIndex = value;
+        _methodArgumentIndex = value;
     }
 
     [System.Runtime.CompilerServices.SpecialName]

@@ -4,39 +4,39 @@
 /// </summary>
 internal sealed class MethodHeader
 {
-    private ValueTag[] _secondaryItems;
+    private ValueTag[] _parameters;
 
-    private int _limit;
+    private int _returnTypeToken;
 
-    private TypedRecord[] _records;
+    private TypedRecord[] _locals;
 
-    public ValueTag[] GetSecondaryItems()
+    public ValueTag[] GetParameters()
     {
-        return _secondaryItems;
+        return _parameters;
     }
 
-    public void SetSecondaryItems(ValueTag[] value)
+    public void SetParameters(ValueTag[] value)
     {
-        _secondaryItems = value;
+        _parameters = value;
     }
 
-    public int GetLimit()
+    public int GetReturnTypeToken()
     {
-        return _limit;
+        return _returnTypeToken;
     }
 
-    public void SetLimit(int value)
+    public void SetReturnTypeToken(int value)
     {
-        _limit = value;
+        _returnTypeToken = value;
     }
 
-    public TypedRecord[] GetRecords()
+    public TypedRecord[] GetLocals()
     {
-        return _records;
+        return _locals;
     }
 
-    public void SetRecords(TypedRecord[] value)
+    public void SetLocals(TypedRecord[] value)
     {
-        _records = value;
+        _locals = value;
     }
 }

@@ -5,7 +5,7 @@ internal sealed class ValueTag
 {
     private int _typeToken;
 
-    private bool _flag;
+    private bool _byRef;
 
     public int GetTypeToken()
     {
@@ -17,13 +17,13 @@ internal sealed class ValueTag
         _typeToken = value;
     }
 
-    public bool GetFlag()
+    public bool IsByRef()
     {
-        return _flag;
+        return _byRef;
     }
 
-    public void SetFlag(bool value)
+    public void SetByRef(bool value)
     {
-        _flag = value;
+        _byRef = value;
     }
 }
