@@ -169,11 +169,11 @@ internal sealed partial class ILEvaluator
     /// <summary>
     /// Resolve the type token of the operand and load a value of that type
     /// </summary>
-    private void LoadType(TypedValue a)
+    private void LoadType(TypedValue operand)
     {
         // The operand must be an Int32Value holding the token; any other kind fails at this cast
         // with InvalidCastException.
-        int token = ((Int32Value)a).GetInt32();
+        int token = ((Int32Value)operand).GetInt32();
         Type type = ResolveType(token);
         ConvertTopToType(type);
     }
@@ -181,7 +181,7 @@ internal sealed partial class ILEvaluator
     /// <summary>
     /// Store a value from the evaluation stack into an array element
     /// </summary>
-    private void StoreArrayElement2(TypedValue a)
+    private void StoreInt32Element(TypedValue operand)
     {
         // Get the new values from the evaluation stack
         object obj = PopValue().GetValue();
@@ -217,12 +217,12 @@ internal sealed partial class ILEvaluator
     /// <summary>
     /// Swap the two topmost values of the evaluation stack
     /// </summary>
-    private void Finish(TypedValue a)
+    private void SwapTopValues(TypedValue operand)
     {
         SwapTopTwo();
     }
 
-    private void ExecuteEndFinally(TypedValue a)
+    private void ExecuteEndFinally(TypedValue operand)
     {
         EndFinally(true);
     }
@@ -311,11 +311,11 @@ internal sealed partial class ILEvaluator
     /// <summary>
     /// Store the value on the top of the stack into a slot
     /// </summary>
-    private void StoreSlot(TypedValue a)
+    private void StoreSlot(TypedValue operand)
     {
         // The operand must be a CharItem; its char value picks the slot, so the index range is 0
         // to 65535.
-        CharItem index = (CharItem)a;
+        CharItem index = (CharItem)operand;
         TypedValue value = PopValue();
         // The popped value is copied into the existing slot object, so the slot keeps its own
         // instance.

@@ -377,7 +377,7 @@ internal sealed partial class ILEvaluator
 	{
 		TypedValue right = PopValue();
 		TypedValue left = PopValue();
-		bool branch = (left.GetKind() == ValueKind.Double) ? (!IsGreaterThan(left, right)) : (!CompareValues(left, right));
+		bool branch = (left.GetKind() == ValueKind.Double) ? (!IsGreaterThan(left, right)) : (!IsGreaterThanUnsigned(left, right));
 		if (branch)
 		{
 			uint target = ((UIntValue)operand).GetNumber();
@@ -605,7 +605,7 @@ internal sealed partial class ILEvaluator
 	{
 		TypedValue right = PopValue();
 		TypedValue left = PopValue();
-		if (!IsLessThan2(left, right))
+		if (!IsLessThanOrUnordered(left, right))
 		{
 			uint target = ((UIntValue)operand).GetNumber();
 			SetPendingTarget(target);
@@ -773,7 +773,7 @@ internal sealed partial class ILEvaluator
 	private void ExecuteNegate(TypedValue operand)
 	{
 		TypedValue value = PopValue();
-		PushValue(EmitNegate(value));
+		PushValue(Negate(value));
 	}
 
 	/// <summary>
@@ -976,12 +976,12 @@ internal sealed partial class ILEvaluator
 
 	private void ExecuteConvertToUIntPtrChecked(TypedValue operand)
 	{
-		EmitConvertToUIntPtr(true);
+		ConvertToUIntPtr(true);
 	}
 
 	private void ExecuteConvertToUInt32Checked(TypedValue operand)
 	{
-		EmitConvertToUInt32(true);
+		ConvertToUInt32(true);
 	}
 
 	/// <summary>
@@ -1151,8 +1151,8 @@ internal sealed partial class ILEvaluator
 		Register(32, ElementKind.None, ExecutePop);
 		Register(33, ElementKind.None, StoreInt64Element);
 		Register(34, ElementKind.Type, LoadType);
-		Register(35, ElementKind.None, StoreArrayElement2);
-		Register(36, ElementKind.None, Finish);
+		Register(35, ElementKind.None, StoreInt32Element);
+		Register(36, ElementKind.None, SwapTopValues);
 		Register(37, ElementKind.None, ExecuteEndFinally);
 		Register(38, ElementKind.Char, StoreSlot);
 		Register(39, ElementKind.Field, ExecuteLoadField);
@@ -1757,7 +1757,7 @@ internal sealed partial class ILEvaluator
 		throw new InvalidOperationException();
 	}
 
-	private static TypedValue EmitNegate(TypedValue value)
+	private static TypedValue Negate(TypedValue value)
 	{
 		value = WidenEnum(value);
 		switch (value.GetKind())
@@ -1829,7 +1829,7 @@ internal sealed partial class ILEvaluator
 	/// <summary>
 	/// Unsigned, and true when a double is NaN.
 	/// </summary>
-	private static bool CompareValues(TypedValue left, TypedValue right)
+	private static bool IsGreaterThanUnsigned(TypedValue left, TypedValue right)
 	{
 		int? order = CompareNumbers(left, right, true);
 		return !order.HasValue || order.Value > 0;
@@ -1847,7 +1847,7 @@ internal sealed partial class ILEvaluator
 	/// Signed, and true when a double is NaN, so that a branch on its negation is taken only for
 	/// ordered values.
 	/// </summary>
-	private static bool IsLessThan2(TypedValue left, TypedValue right)
+	private static bool IsLessThanOrUnordered(TypedValue left, TypedValue right)
 	{
 		int? order = CompareNumbers(left, right, false);
 		return !order.HasValue || order.Value < 0;
@@ -1911,7 +1911,7 @@ internal sealed partial class ILEvaluator
 	/// Checked, a negative source throws OverflowException; unchecked, it is sign-extended and
 	/// read as unsigned.
 	/// </summary>
-	private void EmitConvertToUIntPtr(bool checkOverflow)
+	private void ConvertToUIntPtr(bool checkOverflow)
 	{
 		TypedValue value = WidenEnum(PopValue());
 		ulong result;
@@ -1938,7 +1938,7 @@ internal sealed partial class ILEvaluator
 	/// Checked, a negative source or one beyond 32 bits throws OverflowException. The result is
 	/// held as Int32, as the stack holds it.
 	/// </summary>
-	private void EmitConvertToUInt32(bool checkOverflow)
+	private void ConvertToUInt32(bool checkOverflow)
 	{
 		TypedValue value = WidenEnum(PopValue());
 		uint result;
