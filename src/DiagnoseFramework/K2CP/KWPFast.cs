@@ -92,7 +92,7 @@ namespace DiagnoseFramework.K2CP {
         private bool PerformKWPFastInitialization7O1(CommandContainer[] initialCommand) {
             // Configures the K-line for 7O1 at 115200 baud, then waits 100 ms for the line to
             // settle before the first request.
-            _controller.KWP2000InitConfigure((byte)1, 0, 115200);
+            _controller.KWP2000InitConfigure(1, 0, 115200);
             _configuration.CurrentKWPFastStatus = KWPFastStatus.Initialized7O1;
             System.Threading.Thread.Sleep(100);
             byte[] result = SendRead(initialCommand[0].command);
@@ -108,11 +108,11 @@ namespace DiagnoseFramework.K2CP {
             // With KLine 3 or 0, lines 1 and 2 are tried first. The configured KLine value is then
             // tried as well, which for 3 or 0 means a third attempt.
             if (_configuration.KLine == 3 || _configuration.KLine == 0) {
-                SendInit8N1((byte)1);
+                SendInit8N1(1);
                 if (SendRead(initialCommand[0].command).Length > 0) {
                     return true;
                 }
-                SendInit8N1((byte)2);
+                SendInit8N1(2);
                 if (SendRead(initialCommand[0].command).Length > 0) {
                     return true;
                 }
@@ -138,12 +138,12 @@ namespace DiagnoseFramework.K2CP {
 
             byte[] sBuffer = new byte[11];
             sBuffer[0] = 0x0F;
-            sBuffer[1] = (byte)3; // Configure packet
+            sBuffer[1] = 3; // Configure packet
             sBuffer[2] = line; // Tx Line
             sBuffer[3] = line; // Rx Line
             sBuffer[4] = 0; // Parity
             sBuffer[5] = 8; // Word Length
-            sBuffer[6] = (byte)1; // Stop Bits
+            sBuffer[6] = 1; // Stop Bits
             sBuffer[7] = iBT2; // Inter byte time
             sBuffer[8] = iBT1; // Inter byte time
             sBuffer[9] = iBR2; // baud
@@ -157,7 +157,7 @@ namespace DiagnoseFramework.K2CP {
         }
 
         public void ConfigureInterfaceForSimulation() {
-            _controller.KWP2000InitConfigure((byte)1, 0, 115200);
+            _controller.KWP2000InitConfigure(1, 0, 115200);
             _configuration.CurrentKWPFastStatus = KWPFastStatus.Initialized7O1;
         }
 

@@ -44,19 +44,19 @@ namespace DiagnoseFramework.K2CP
             // Interface configuration block. It is 42 bytes, and any index not set below stays
             // zero.
             var aData = new byte[42];
-            aData[0] = (byte)13;
-            aData[1] = (byte)1;
-            aData[2] = (byte)3;
-            aData[3] = (byte)2;
-            aData[4] = (byte)0;
-            aData[5] = (byte)2;
-            aData[6] = (byte)2;
-            aData[15] = (byte)0;
-            aData[19] = (byte)0;
-            aData[23] = (byte)0;
-            aData[27] = (byte)0;
-            aData[31] = (byte)0;
-            aData[41] = (byte)0x10;
+            aData[0] = 13;
+            aData[1] = 1;
+            aData[2] = 3;
+            aData[3] = 2;
+            aData[4] = 0;
+            aData[5] = 2;
+            aData[6] = 2;
+            aData[15] = 0;
+            aData[19] = 0;
+            aData[23] = 0;
+            aData[27] = 0;
+            aData[31] = 0;
+            aData[41] = 0x10;
 
             _microCAN2.SendMessageK2CP(aData);
             _microCAN2.ReadMessageK2CP();
@@ -186,7 +186,7 @@ namespace DiagnoseFramework.K2CP
             // The request is wrapped in a KWP2000 frame addressed to MessageAddress, with 0xF1 as
             // the source. Send stores this wrapped frame, so the retries in Read resend the frame
             // and not the raw request.
-            var data1 = ProtocolUtil.KWP2000FormatMessage(_protocolConfig.MessageAddress, (byte)0xf1, dataToSend);
+            var data1 = ProtocolUtil.KWP2000FormatMessage(_protocolConfig.MessageAddress, 0xf1, dataToSend);
             Send(data1);
             return Read();
         }
@@ -208,12 +208,12 @@ namespace DiagnoseFramework.K2CP
                 {
                     // The service byte follows the header of the wrapped frame: index 3 in the short
                     // form, index 4 in the 0x80 form. Its value plus 64 marks the positive reply.
-                    if (data[0] == (byte)_sendMessage[_sendMessage[0] == 0x80 ? 4 : 3] + (byte)64)       // ECU address + 64
+                    if (data[0] == _sendMessage[_sendMessage[0] == 0x80 ? 4 : 3] + 64)       // ECU address + 64
                     {
                         break;
                     }
 
-                    if (data[0] == (byte)0x7F)
+                    if (data[0] == 0x7F)
                     {
                         // Negative responses are 0x7F, then the service, then a code. Index 2 is
                         // read without a length check, so a 0x7F frame is expected to hold at
@@ -444,7 +444,7 @@ namespace DiagnoseFramework.K2CP
                         // The first part is always a full 8 bytes: header 0x20 and 7 data bytes.
                         var aCanBuffer = new byte[8];
 
-                        aCanBuffer[0] = (byte)0x20;
+                        aCanBuffer[0] = 0x20;
                         for (var n = 1; n < aCanBuffer.Length; n++)
                         {
                             aCanBuffer[n] = dataToSend[j];
@@ -510,7 +510,7 @@ namespace DiagnoseFramework.K2CP
             else
             {
                 var aCanBuffer = new byte[dataToSend.Length + 1];
-                aCanBuffer[0] = (byte)0x30;
+                aCanBuffer[0] = 0x30;
                 dataToSend.CopyTo(aCanBuffer, 1);
                 _microCAN2.CANSend(_protocolConfig.SourceCanId, aCanBuffer, false);
             }

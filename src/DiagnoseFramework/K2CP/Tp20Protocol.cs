@@ -195,7 +195,7 @@ namespace DiagnoseFramework.K2CP
                 {
                     // A positive reply is the request's first byte plus 64. A keep-alive follows
                     // every exit so the channel stays open.
-                    if (data[0] == _sendMessage[0] + (byte)64)       // ECU address + 64
+                    if (data[0] == _sendMessage[0] + 64)       // ECU address + 64
                     {
                         break;
                     }
