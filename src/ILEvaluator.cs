@@ -69,9 +69,9 @@ internal sealed partial class ILEvaluator
 		long index = PopInt64();
 		Array array = (Array)PopValue().GetValue();
 		Type elementType = array.GetType().GetElementType();
-		if (!(elementType == typeof(long)))
+		if (elementType != typeof(long))
 		{
-			if (!(elementType == typeof(ulong)))
+			if (elementType != typeof(ulong))
 			{
 				if (elementType.IsEnum)
 				{
@@ -251,7 +251,7 @@ internal sealed partial class ILEvaluator
 			PendingHandle handle = pendingHandles.Pop();
 			if (handle.GetException() == null)
 			{
-				ValueStack.Clear();
+				valueStack.Clear();
 			}
 			else
 			{
@@ -695,7 +695,7 @@ internal sealed partial class ILEvaluator
 				// State is reset before every run, so one instance can execute repeatedly.
 				stopped = false;
 				pendingTarget = null;
-				ValueStack.Clear();
+				valueStack.Clear();
 				RunWithRecovery();
 			}
 		}
@@ -717,7 +717,7 @@ internal sealed partial class ILEvaluator
 		}
 		Type returnType = ResolveType(header.GetReturnTypeToken());
 		// The result is null for void methods and also when the stack ends up empty.
-		if (!(returnType != typeof(void)) || 0 >= ValueStack.Count)
+		if (returnType == typeof(void) || valueStack.Count == 0)
 		{
 			return null;
 		}
@@ -1105,7 +1105,7 @@ internal sealed partial class ILEvaluator
 
 	private readonly Stack<PendingHandle> pendingHandles = new Stack<PendingHandle>();
 
-	private readonly Stack<TypedValue> ValueStack = new Stack<TypedValue>();
+	private readonly Stack<TypedValue> valueStack = new Stack<TypedValue>();
 
 	/// <summary>
 	/// One dynamic invoker per method and call form, built on the first call.
@@ -1233,12 +1233,12 @@ internal sealed partial class ILEvaluator
 
 	private TypedValue PopValue()
 	{
-		return ValueStack.Pop();
+		return valueStack.Pop();
 	}
 
 	private void PushValue(TypedValue value)
 	{
-		ValueStack.Push(value);
+		valueStack.Push(value);
 	}
 
 	private void SwapTopTwo()
