@@ -21,7 +21,7 @@ namespace DiagnoseFramework.K2CP
             _microCAN2 = microCAN2;
         }
 
-        private static readonly global::NLog.Logger Logger = global::NLog.LogManager.GetCurrentClassLogger();
+        private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
         public bool Initialize(List<byte[]> initialCommands, out List<byte[]> initResults)
         {
@@ -277,7 +277,7 @@ namespace DiagnoseFramework.K2CP
             _microCAN2 = microCAN2;
         }
 
-        private static readonly global::NLog.Logger Logger = global::NLog.LogManager.GetCurrentClassLogger();
+        private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
         public bool Initialize(List<byte[]> initialCommands, out List<byte[]> initResults)
         {
@@ -484,7 +484,7 @@ namespace DiagnoseFramework.K2CP
             _microCAN2 = microCAN2;
         }
 
-        private static readonly global::NLog.Logger Logger = global::NLog.LogManager.GetCurrentClassLogger();
+        private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
         public bool Initialize(List<byte[]> initialCommands, out List<byte[]> initResults)
         {
